@@ -63,7 +63,7 @@ namespace AIDispatch
             }
         }
 
-        private static byte[] StripWavHeader(byte[] wav)
+        internal static byte[] StripWavHeader(byte[] wav)
         {
             if (wav == null || wav.Length <= 44) return new byte[0];
 

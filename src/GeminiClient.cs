@@ -283,7 +283,7 @@ namespace AIDispatch
             return Uri.EscapeDataString(clean);
         }
 
-        private static string BuildPrompt()
+        internal static string BuildPrompt()
         {
             return
 @"You are an intent parser for an LSPDFR police dispatch voice-control plugin.
@@ -525,7 +525,7 @@ Important for the public Gemini 2.5 build:
             return textToken == null ? "" : textToken.ToString();
         }
 
-        private static bool ParseCommandJson(string text, DispatchCommand cmd)
+        internal static bool ParseCommandJson(string text, DispatchCommand cmd)
         {
             if (cmd == null)
             {
