@@ -14,7 +14,7 @@ namespace Rage
             FileName = fileName;
         }
 
-        public string FileName { get; private set; }
+        private string FileName { get; set; }
 
         public bool Create()
         {

@@ -170,13 +170,8 @@ namespace AIDispatch.Tests
                 s.WaitFor("Requested ~y~2x~s~ request_local_code3");
                 Assert.Equal(2, s.Count("[PR] BackupAPI.RequestBackup(Local, Code3, False, False, False)"));
                 s.WaitForLog("Action result: intent=request_local_code3 success=True");
-                Assert.Equal(1, CountOf(s.Log, "send_multiple_units_code3.wav"));
+                Assert.Equal(1, RuleTests.Count(s.Log, "send_multiple_units_code3.wav"));
             }
-        }
-
-        internal static int CountOf(string text, string part)
-        {
-            return (text.Length - text.Replace(part, "").Length) / part.Length;
         }
     }
 }
