@@ -42,18 +42,21 @@ namespace Rage.Native
             return true;
         }
 
+        // The runtime binder's type-arguments property, looked up once rather than on every call.
+        private static PropertyInfo _typeArguments;
+
         // The type named by the caller, as in GET_HASH_KEY<int>(...); void when none was named.
         private static Type ResultType(InvokeMemberBinder binder)
         {
-            foreach (Type face in binder.GetType().GetInterfaces().Concat(new[] { binder.GetType() }))
+            if (_typeArguments == null)
             {
-                PropertyInfo p = face.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                _typeArguments = binder.GetType().GetInterfaces().Concat(new[] { binder.GetType() })
+                    .SelectMany(face => face.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     .FirstOrDefault(x => x.Name.EndsWith("TypeArguments"));
-                if (p == null) continue;
-                IList<Type> types = p.GetValue(binder, null) as IList<Type>;
-                return types != null && types.Count > 0 ? types[0] : typeof(void);
+                if (_typeArguments == null) return typeof(void);
             }
-            return typeof(void);
+            IList<Type> types = _typeArguments.GetValue(binder, null) as IList<Type>;
+            return types != null && types.Count > 0 ? types[0] : typeof(void);
         }
 
         // The game's one-at-a-time hash of the lower-case name.
