@@ -530,7 +530,8 @@ namespace AIDispatch
             bool clearish = ContainsAny(all,
                 "clear", "code 4", "code four", "10-4", "ten four", "10 4",
                 "all clear", "complete", "completed", "finished", "done",
-                "end", "ending", "close", "closing", "terminate", "cancel");
+                "close", "closing", "terminate", "cancel") ||
+                System.Text.RegularExpressions.Regex.IsMatch(all, @"\bend(ing)?\b");
 
             return mentionsCallout && clearish;
         }

@@ -431,7 +431,7 @@ namespace AIDispatch
                         " note=Handler returned success. Some Policing Redefined/LSPDFR requests do not expose a verification result.");
                 }
                 DispatchContext.UpdateAfterCommand(cmd.Intent, cmd.HeardText);
-                if (ShouldPlayCustomVoiceAfterBackend(cmd, preActionAudioPlayed))
+                if (!cmd.AcknowledgementPlayed && ShouldPlayCustomVoiceAfterBackend(cmd, preActionAudioPlayed))
                 {
                     ScannerAudio.PlayForCommand(cmd);
                 }
@@ -666,7 +666,7 @@ namespace AIDispatch
             if (string.IsNullOrWhiteSpace(intent)) return false;
             intent = intent.ToLowerInvariant();
             return intent.Contains("panic") || intent.Contains("officer_down") || intent.Contains("swat") || intent.Contains("noose") ||
-                intent.Contains("felony") || intent.Contains("code5") || intent.Contains("spike") || intent.Contains("air_pursuit") || intent.Contains("pit");
+                intent.Contains("felony") || intent.Contains("code5") || intent.Contains("spike") || intent.Contains("air_pursuit") || intent.Contains("request_pit");
         }
 
         private static string Shorten(string text, int max)
@@ -696,5 +696,6 @@ namespace AIDispatch
         public string HeardText = "";
         public string Source = "";
         public int Quantity = 1;
+        public bool AcknowledgementPlayed = false;
     }
 }

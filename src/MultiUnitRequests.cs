@@ -41,7 +41,7 @@ namespace AIDispatch
             {
                 try
                 {
-                    ScannerAudio.PlayForCommand(cmd);
+                    cmd.AcknowledgementPlayed = ScannerAudio.PlayForCommand(cmd);
                 }
                 catch (Exception ex)
                 {

@@ -55,6 +55,8 @@ namespace AIDispatch.Tests
             Assert.Equal("pursuit_lost_visual_location", Apply("unknown", "lost visual last seen on Alta Street").Intent);
             Assert.Equal("pursuit_location_update", Apply("unknown", "suspect heading northbound").Intent);
             Assert.Equal("accept_callout", Apply("status_busy", "I'll take it").Intent);
+            Assert.Equal("clear_callout", Apply("status_available", "end the call").Intent);
+            Assert.Equal("request_ems_code2", Apply("request_ems_code2", "send EMS code 2 to the call for a cut hand").Intent);
         }
 
         [Fact]
@@ -146,7 +148,7 @@ namespace AIDispatch.Tests
             Assert.True(empty(new DispatchCommand { Intent = "run_plate", Confidence = 0.3, Source = "generate_content" }));
 
             Assert.True(dangerous("request_pit_maneuver") && dangerous("request_noose_air_pursuit") && dangerous("status_code5"));
-            Assert.False(dangerous("request_local_code3"));
+            Assert.False(dangerous("request_local_code3") || dangerous("status_enroute_hospital"));
         }
 
         [Fact]
@@ -215,6 +217,19 @@ namespace AIDispatch.Tests
 
             Assert.True(MultiUnitRequests.Execute(new DispatchCommand { Intent = "request_pursuit_backup", Quantity = 3 }));
             Assert.Equal(1, Count(Printed, "RequestPursuitBackup()"));
+        }
+
+        [Fact]
+        public void MultiUnitServiceRequest_AcknowledgedOncePerTransmission()
+        {
+            File.WriteAllText(Path.Combine("plugins", "LSPDFR", "AIDispatch_ChainAudio.txt"), "multiple_ems_responding = UNITS_RESPONDING\n");
+            DispatchChainAudio.Load(Path.Combine("plugins", "LSPDFR", "AIDispatch.ini"));
+            Settings.MultiUnitDelayMilliseconds = 100;
+            DispatchCommand cmd = Command("request_ems_code3", "send two ambulances code 3");
+            cmd.Quantity = 2;
+            CallPrivate(typeof(EntryPoint), "HandleCommandOnGameFiber", cmd);
+            Assert.Equal(2, Count(Printed, "[PR] BackupAPI.RequestBackup(EMS, Code3"));
+            Assert.Equal(1, Count(Printed, "PlayScannerAudio(\"UNITS_RESPONDING\")"));
         }
 
         private static DispatchCommand Apply(string intent, string heard, double confidence = 0.9)
