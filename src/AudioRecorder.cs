@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace AIDispatch
 {
@@ -148,7 +149,21 @@ namespace AIDispatch
                 {
                     hdr.dwBytesRecorded = 0;
                     Marshal.StructureToPtr(hdr, dwParam1, true);
-                    waveInAddBuffer(_waveIn, dwParam1, (uint)Marshal.SizeOf(typeof(WaveHeader)));
+                    // No wave function may be called from the driver callback: re-queue the buffer on another thread.
+                    ThreadPool.QueueUserWorkItem(delegate(object param)
+                    {
+                        try
+                        {
+                            lock (_lock)
+                            {
+                                if (_recording && _waveIn != IntPtr.Zero) waveInAddBuffer(_waveIn, dwParam1, (uint)Marshal.SizeOf(typeof(WaveHeader)));
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Log("WaveInCallback failed: " + ex.Message);
+                        }
+                    });
                 }
             }
             catch (Exception ex)
@@ -236,6 +251,9 @@ namespace AIDispatch
                     {
                         start = Math.Max(0, start - pad);
                         end = Math.Min(sampleCount - 1, end + pad);
+                        // Keep whole frames, so interleaved channels stay in order.
+                        start -= start % Math.Max(1, channels);
+                        end = Math.Min(sampleCount - 1, end - end % Math.Max(1, channels) + Math.Max(1, channels) - 1);
                         int newCount = end - start + 1;
                         short[] trimmed = new short[newCount];
                         Array.Copy(samples, start, trimmed, 0, newCount);
@@ -374,6 +392,12 @@ namespace AIDispatch
         {
             try
             {
+                // Queued buffers are returned first, so they can be unprepared and the device closed.
+                lock (_lock)
+                {
+                    if (_waveIn != IntPtr.Zero) waveInReset(_waveIn);
+                }
+
                 if (_waveIn != IntPtr.Zero && _buffers != null)
                 {
                     foreach (BufferInfo b in _buffers)

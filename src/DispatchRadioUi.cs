@@ -1,6 +1,7 @@
 using Rage;
 using Rage.Native;
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace AIDispatch
@@ -556,22 +557,22 @@ namespace AIDispatch
             {
                 string path = System.IO.Path.Combine("plugins", "LSPDFR", "AIDispatch.ini");
                 Rage.InitializationFile f = new Rage.InitializationFile(path);
-                f.Write("RadioWave", "X", Settings.RadioWaveX.ToString("0.0000"));
-                f.Write("RadioWave", "Y", Settings.RadioWaveY.ToString("0.0000"));
-                f.Write("RadioWave", "Scale", Settings.RadioWaveScale.ToString("0.0000"));
+                f.Write("RadioWave", "X", Settings.RadioWaveX.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "Y", Settings.RadioWaveY.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "Scale", Settings.RadioWaveScale.ToString("0.0000", CultureInfo.InvariantCulture));
                 f.Write("RadioWave", "WidgetVisible", Settings.RadioWaveWidgetVisible.ToString());
-                f.Write("RadioWave", "LabelTextScale", Settings.RadioWaveLabelTextScale.ToString("0.0000"));
-                f.Write("RadioWave", "PitTextScale", Settings.RadioWavePitTextScale.ToString("0.0000"));
-                f.Write("RadioWave", "LabelOffsetX", Settings.RadioWaveLabelOffsetX.ToString("0.0000"));
-                f.Write("RadioWave", "LabelOffsetY", Settings.RadioWaveLabelOffsetY.ToString("0.0000"));
-                f.Write("RadioWave", "PitOffsetX", Settings.RadioWavePitOffsetX.ToString("0.0000"));
-                f.Write("RadioWave", "PitOffsetY", Settings.RadioWavePitOffsetY.ToString("0.0000"));
-                f.Write("RadioWave", "BarsOffsetX", Settings.RadioWaveBarsOffsetX.ToString("0.0000"));
-                f.Write("RadioWave", "BarsOffsetY", Settings.RadioWaveBarsOffsetY.ToString("0.0000"));
-                f.Write("RadioWave", "BarsScale", Settings.RadioWaveBarsScale.ToString("0.0000"));
-                f.Write("StatusWidget", "X", Settings.StatusWidgetX.ToString("0.0000"));
-                f.Write("StatusWidget", "Y", Settings.StatusWidgetY.ToString("0.0000"));
-                f.Write("StatusWidget", "Scale", Settings.StatusWidgetScale.ToString("0.0000"));
+                f.Write("RadioWave", "LabelTextScale", Settings.RadioWaveLabelTextScale.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "PitTextScale", Settings.RadioWavePitTextScale.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "LabelOffsetX", Settings.RadioWaveLabelOffsetX.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "LabelOffsetY", Settings.RadioWaveLabelOffsetY.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "PitOffsetX", Settings.RadioWavePitOffsetX.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "PitOffsetY", Settings.RadioWavePitOffsetY.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "BarsOffsetX", Settings.RadioWaveBarsOffsetX.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "BarsOffsetY", Settings.RadioWaveBarsOffsetY.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("RadioWave", "BarsScale", Settings.RadioWaveBarsScale.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("StatusWidget", "X", Settings.StatusWidgetX.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("StatusWidget", "Y", Settings.StatusWidgetY.ToString("0.0000", CultureInfo.InvariantCulture));
+                f.Write("StatusWidget", "Scale", Settings.StatusWidgetScale.ToString("0.0000", CultureInfo.InvariantCulture));
                 f.Write("General", "DebugNotifications", Settings.DebugNotifications.ToString());
                 f.Write("Debug", "ShowHeardText", Settings.ShowHeardText.ToString());
                 f.Write("Debug", "ShowIntent", Settings.ShowIntent.ToString());

@@ -3,12 +3,14 @@
  * the defaults, and fills them from one INI file in a single call to Load. Load walks the file
  * section by section and passes each field's current value as the fallback, so a missing key
  * leaves the field unchanged. Numbers and key names stored as text go through TryParse and are
- * assigned only when parsing succeeds. A few values are clamped or remapped as they are read, and
+ * assigned only when parsing succeeds; decimals are read with a dot whatever the system's
+ * culture. A few values are clamped or remapped as they are read, and
  * phrase text is pulled from a side file once its switch and file name are known. The last step
  * overwrites the speech-model fields with fixed values whatever the file held, and any exception
  * is logged and ends the remaining reads.
  */
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using Rage;
@@ -87,10 +89,10 @@ namespace AIDispatch
         /// </summary>
         public static bool SkipSilentRecordings = true;
         /// <summary>
-        /// The three silence thresholds are doubles read as text and parsed with double.TryParse,
-        /// so a blank or non-numeric entry keeps the value shown here. The fallback text given to
-        /// ReadString is the value's own ToString, which parses back to the same number when the
-        /// key is absent.
+        /// The three silence thresholds are doubles read as text and parsed with double.TryParse
+        /// with a dot as the decimal mark, whatever the system's culture, so a blank or non-numeric
+        /// entry keeps the value shown here. The fallback text given to ReadString is the value's
+        /// own ToString, so an absent key leaves the value as it is.
         /// </summary>
         public static double SilenceRmsThreshold = 0.0045;
         public static double SilencePeakThreshold = 0.020;
@@ -807,9 +809,9 @@ namespace AIDispatch
                 // With no SilenceRmsThreshold key, the reader returns the default's own text,
                 // which parses back to 0.0045. With "loud" the parse fails and the field keeps
                 // 0.0045.
-                if (double.TryParse(ini.ReadString("NoSpeechDetection", "SilenceRmsThreshold", SilenceRmsThreshold.ToString()), out noSpeechReadNumber)) SilenceRmsThreshold = noSpeechReadNumber;
-                if (double.TryParse(ini.ReadString("NoSpeechDetection", "SilencePeakThreshold", SilencePeakThreshold.ToString()), out noSpeechReadNumber)) SilencePeakThreshold = noSpeechReadNumber;
-                if (double.TryParse(ini.ReadString("NoSpeechDetection", "SilencePercentThreshold", SilencePercentThreshold.ToString()), out noSpeechReadNumber)) SilencePercentThreshold = noSpeechReadNumber;
+                if (double.TryParse(ini.ReadString("NoSpeechDetection", "SilenceRmsThreshold", SilenceRmsThreshold.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out noSpeechReadNumber)) SilenceRmsThreshold = noSpeechReadNumber;
+                if (double.TryParse(ini.ReadString("NoSpeechDetection", "SilencePeakThreshold", SilencePeakThreshold.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out noSpeechReadNumber)) SilencePeakThreshold = noSpeechReadNumber;
+                if (double.TryParse(ini.ReadString("NoSpeechDetection", "SilencePercentThreshold", SilencePercentThreshold.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out noSpeechReadNumber)) SilencePercentThreshold = noSpeechReadNumber;
                 FeedbackOnNoSpeech = ini.ReadBoolean("NoSpeechDetection", "FeedbackOnNoSpeech", FeedbackOnNoSpeech);
 
                 // The [Gemini] strings are stored as read, without trimming; Model and
@@ -860,7 +862,7 @@ namespace AIDispatch
                 // A scratch double reused for the confidence, the audio clean-up values and
                 // RadioSoundVolume.
                 double readNumber;
-                if (double.TryParse(ini.ReadString("Recognition", "MinimumConfidence", MinimumConfidence.ToString()), out readNumber)) MinimumConfidence = readNumber;
+                if (double.TryParse(ini.ReadString("Recognition", "MinimumConfidence", MinimumConfidence.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out readNumber)) MinimumConfidence = readNumber;
                 LogRawGeminiResponse = ini.ReadBoolean("Recognition", "LogRawGeminiResponse", LogRawGeminiResponse);
 
                 // The integer device and format values are stored as read from [Audio].
@@ -871,14 +873,14 @@ namespace AIDispatch
                 TrimSilence = ini.ReadBoolean("AudioClarity", "TrimSilence", TrimSilence);
                 // Each parse writes only on success: TrimSilenceThreshold=0.01 gives 0.01, and
                 // TrimSilenceThreshold=abc keeps 0.006.
-                if (double.TryParse(ini.ReadString("AudioClarity", "TrimSilenceThreshold", TrimSilenceThreshold.ToString()), out readNumber)) TrimSilenceThreshold = readNumber;
+                if (double.TryParse(ini.ReadString("AudioClarity", "TrimSilenceThreshold", TrimSilenceThreshold.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out readNumber)) TrimSilenceThreshold = readNumber;
                 NoiseGateEnabled = ini.ReadBoolean("AudioClarity", "NoiseGateEnabled", NoiseGateEnabled);
-                if (double.TryParse(ini.ReadString("AudioClarity", "NoiseGateThreshold", NoiseGateThreshold.ToString()), out readNumber)) NoiseGateThreshold = readNumber;
+                if (double.TryParse(ini.ReadString("AudioClarity", "NoiseGateThreshold", NoiseGateThreshold.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out readNumber)) NoiseGateThreshold = readNumber;
                 TrimSilencePaddingMilliseconds = ini.ReadInt32("AudioClarity", "TrimSilencePaddingMilliseconds", TrimSilencePaddingMilliseconds);
                 NormalizeAudio = ini.ReadBoolean("AudioClarity", "NormalizeAudio", NormalizeAudio);
-                if (double.TryParse(ini.ReadString("AudioClarity", "NormalizeTargetPeak", NormalizeTargetPeak.ToString()), out readNumber)) NormalizeTargetPeak = readNumber;
-                if (double.TryParse(ini.ReadString("AudioClarity", "MaxNormalizeGain", MaxNormalizeGain.ToString()), out readNumber)) MaxNormalizeGain = readNumber;
-                if (double.TryParse(ini.ReadString("AudioClarity", "InputGain", InputGain.ToString()), out readNumber)) InputGain = readNumber;
+                if (double.TryParse(ini.ReadString("AudioClarity", "NormalizeTargetPeak", NormalizeTargetPeak.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out readNumber)) NormalizeTargetPeak = readNumber;
+                if (double.TryParse(ini.ReadString("AudioClarity", "MaxNormalizeGain", MaxNormalizeGain.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out readNumber)) MaxNormalizeGain = readNumber;
+                if (double.TryParse(ini.ReadString("AudioClarity", "InputGain", InputGain.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out readNumber)) InputGain = readNumber;
                 SoftLimitAudio = ini.ReadBoolean("AudioClarity", "SoftLimitAudio", SoftLimitAudio);
                 LogAudioStats = ini.ReadBoolean("AudioClarity", "LogAudioStats", LogAudioStats);
 
@@ -984,7 +986,7 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 RadioStaticLoopSound = ini.ReadString("RadioSounds", "StaticLoopSound", RadioStaticLoopSound);
                 // Volume is the only double in [RadioSounds], and it reuses the shared scratch
                 // double.
-                if (double.TryParse(ini.ReadString("RadioSounds", "Volume", RadioSoundVolume.ToString()), out readNumber)) RadioSoundVolume = readNumber;
+                if (double.TryParse(ini.ReadString("RadioSounds", "Volume", RadioSoundVolume.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out readNumber)) RadioSoundVolume = readNumber;
 
                 RadioWaveEnabled = ini.ReadBoolean("RadioWave", "Enabled", RadioWaveEnabled);
                 RadioWaveWidgetVisible = ini.ReadBoolean("RadioWave", "WidgetVisible", RadioWaveWidgetVisible);
@@ -996,11 +998,11 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 // A scratch float reused by the [RadioWave] position, size and bar floats, and
                 // later by [StatusWidget].
                 float waveReadNumber;
-                if (float.TryParse(ini.ReadString("RadioWave", "X", RadioWaveX.ToString()), out waveReadNumber)) RadioWaveX = waveReadNumber;
-                if (float.TryParse(ini.ReadString("RadioWave", "Y", RadioWaveY.ToString()), out waveReadNumber)) RadioWaveY = waveReadNumber;
-                if (float.TryParse(ini.ReadString("RadioWave", "Width", RadioWaveWidth.ToString()), out waveReadNumber)) RadioWaveWidth = waveReadNumber;
-                if (float.TryParse(ini.ReadString("RadioWave", "Height", RadioWaveHeight.ToString()), out waveReadNumber)) RadioWaveHeight = waveReadNumber;
-                if (float.TryParse(ini.ReadString("RadioWave", "Scale", RadioWaveScale.ToString()), out waveReadNumber)) RadioWaveScale = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "X", RadioWaveX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveX = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "Y", RadioWaveY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveY = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "Width", RadioWaveWidth.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveWidth = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "Height", RadioWaveHeight.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveHeight = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "Scale", RadioWaveScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveScale = waveReadNumber;
                 RadioWaveAlpha = ini.ReadInt32("RadioWave", "Alpha", RadioWaveAlpha);
                 RadioWaveEditAlpha = ini.ReadInt32("RadioWave", "EditAlpha", RadioWaveEditAlpha);
                 RadioWaveBackgroundR = ini.ReadInt32("RadioWave", "BackgroundR", RadioWaveBackgroundR);
@@ -1020,9 +1022,9 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 RadioWaveBorderB = ini.ReadInt32("RadioWave", "BorderB", RadioWaveBorderB);
                 RadioWaveBorderA = ini.ReadInt32("RadioWave", "BorderA", RadioWaveBorderA);
                 RadioWaveBars = ini.ReadInt32("RadioWave", "Bars", RadioWaveBars);
-                if (float.TryParse(ini.ReadString("RadioWave", "BarWidthFactor", RadioWaveBarWidthFactor.ToString()), out waveReadNumber)) RadioWaveBarWidthFactor = waveReadNumber;
-                if (float.TryParse(ini.ReadString("RadioWave", "AnimationSpeed", RadioWaveAnimationSpeed.ToString()), out waveReadNumber)) RadioWaveAnimationSpeed = waveReadNumber;
-                if (float.TryParse(ini.ReadString("RadioWave", "RandomJitter", RadioWaveRandomJitter.ToString()), out waveReadNumber)) RadioWaveRandomJitter = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "BarWidthFactor", RadioWaveBarWidthFactor.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveBarWidthFactor = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "AnimationSpeed", RadioWaveAnimationSpeed.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveAnimationSpeed = waveReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "RandomJitter", RadioWaveRandomJitter.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) RadioWaveRandomJitter = waveReadNumber;
                 RadioWaveReplyMilliseconds = ini.ReadInt32("RadioWave", "ReplyMilliseconds", RadioWaveReplyMilliseconds);
                 RadioWaveTalkingLabel = ini.ReadString("RadioWave", "TalkingLabel", RadioWaveTalkingLabel);
                 RadioWaveProcessingLabel = ini.ReadString("RadioWave", "ProcessingLabel", RadioWaveProcessingLabel);
@@ -1031,25 +1033,25 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 // Another scratch float, shared by the label and pit text scales, the offsets and
                 // BarsScale.
                 float labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "LabelTextScale", RadioWaveLabelTextScale.ToString()), out labelTextScaleRead)) RadioWaveLabelTextScale = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "PitTextScale", RadioWavePitTextScale.ToString()), out labelTextScaleRead)) RadioWavePitTextScale = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "LabelTextScale", RadioWaveLabelTextScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveLabelTextScale = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "PitTextScale", RadioWavePitTextScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWavePitTextScale = labelTextScaleRead;
                 RadioWaveVisibleOnlyWhileTalkKeyHeld = ini.ReadBoolean("RadioWave", "VisibleOnlyWhileTalkKeyHeld", RadioWaveVisibleOnlyWhileTalkKeyHeld);
-                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetX", RadioWaveLabelOffsetX.ToString()), out labelTextScaleRead)) RadioWaveLabelOffsetX = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetY", RadioWaveLabelOffsetY.ToString()), out labelTextScaleRead)) RadioWaveLabelOffsetY = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetX", RadioWavePitOffsetX.ToString()), out labelTextScaleRead)) RadioWavePitOffsetX = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetY", RadioWavePitOffsetY.ToString()), out labelTextScaleRead)) RadioWavePitOffsetY = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetX", RadioWaveBarsOffsetX.ToString()), out labelTextScaleRead)) RadioWaveBarsOffsetX = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetY", RadioWaveBarsOffsetY.ToString()), out labelTextScaleRead)) RadioWaveBarsOffsetY = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "BarsScale", RadioWaveBarsScale.ToString()), out labelTextScaleRead)) RadioWaveBarsScale = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetX", RadioWaveLabelOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveLabelOffsetX = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetY", RadioWaveLabelOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveLabelOffsetY = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetX", RadioWavePitOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWavePitOffsetX = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetY", RadioWavePitOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWavePitOffsetY = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetX", RadioWaveBarsOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveBarsOffsetX = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetY", RadioWaveBarsOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveBarsOffsetY = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "BarsScale", RadioWaveBarsScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveBarsScale = labelTextScaleRead;
                 PitStatusAlwaysVisibleDuringPursuit = ini.ReadBoolean("RadioWave", "PitStatusAlwaysVisibleDuringPursuit", PitStatusAlwaysVisibleDuringPursuit);
                 LockPlayerControlsInRadioWaveEditor = ini.ReadBoolean("RadioWave", "LockPlayerControlsInEditor", LockPlayerControlsInRadioWaveEditor);
 
                 StatusWidgetEnabled = ini.ReadBoolean("StatusWidget", "Enabled", StatusWidgetEnabled);
                 // Reuses the radio-wave scratch float; each StatusWidget value is assigned only if
                 // its own text parses.
-                if (float.TryParse(ini.ReadString("StatusWidget", "X", StatusWidgetX.ToString()), out waveReadNumber)) StatusWidgetX = waveReadNumber;
-                if (float.TryParse(ini.ReadString("StatusWidget", "Y", StatusWidgetY.ToString()), out waveReadNumber)) StatusWidgetY = waveReadNumber;
-                if (float.TryParse(ini.ReadString("StatusWidget", "Scale", StatusWidgetScale.ToString()), out waveReadNumber)) StatusWidgetScale = waveReadNumber;
+                if (float.TryParse(ini.ReadString("StatusWidget", "X", StatusWidgetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) StatusWidgetX = waveReadNumber;
+                if (float.TryParse(ini.ReadString("StatusWidget", "Y", StatusWidgetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) StatusWidgetY = waveReadNumber;
+                if (float.TryParse(ini.ReadString("StatusWidget", "Scale", StatusWidgetScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out waveReadNumber)) StatusWidgetScale = waveReadNumber;
                 StatusWidgetTextAvailable = ini.ReadString("StatusWidget", "TextAvailable", StatusWidgetTextAvailable);
                 StatusWidgetTextOffDuty = ini.ReadString("StatusWidget", "TextOffDuty", StatusWidgetTextOffDuty);
                 StatusWidgetTextBusy = ini.ReadString("StatusWidget", "TextBusy", StatusWidgetTextBusy);
@@ -1071,18 +1073,18 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 RadioMouthAnimName = ini.ReadString("RadioAnimation", "MouthAnimName", RadioMouthAnimName);
                 // A scratch float for the six prop offset and rotation parses.
                 float radioAnimReadNumber;
-                if (float.TryParse(ini.ReadString("RadioAnimation", "PropOffsetX", RadioPropOffsetX.ToString()), out radioAnimReadNumber)) RadioPropOffsetX = radioAnimReadNumber;
-                if (float.TryParse(ini.ReadString("RadioAnimation", "PropOffsetY", RadioPropOffsetY.ToString()), out radioAnimReadNumber)) RadioPropOffsetY = radioAnimReadNumber;
-                if (float.TryParse(ini.ReadString("RadioAnimation", "PropOffsetZ", RadioPropOffsetZ.ToString()), out radioAnimReadNumber)) RadioPropOffsetZ = radioAnimReadNumber;
-                if (float.TryParse(ini.ReadString("RadioAnimation", "PropRotX", RadioPropRotX.ToString()), out radioAnimReadNumber)) RadioPropRotX = radioAnimReadNumber;
-                if (float.TryParse(ini.ReadString("RadioAnimation", "PropRotY", RadioPropRotY.ToString()), out radioAnimReadNumber)) RadioPropRotY = radioAnimReadNumber;
-                if (float.TryParse(ini.ReadString("RadioAnimation", "PropRotZ", RadioPropRotZ.ToString()), out radioAnimReadNumber)) RadioPropRotZ = radioAnimReadNumber;
+                if (float.TryParse(ini.ReadString("RadioAnimation", "PropOffsetX", RadioPropOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out radioAnimReadNumber)) RadioPropOffsetX = radioAnimReadNumber;
+                if (float.TryParse(ini.ReadString("RadioAnimation", "PropOffsetY", RadioPropOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out radioAnimReadNumber)) RadioPropOffsetY = radioAnimReadNumber;
+                if (float.TryParse(ini.ReadString("RadioAnimation", "PropOffsetZ", RadioPropOffsetZ.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out radioAnimReadNumber)) RadioPropOffsetZ = radioAnimReadNumber;
+                if (float.TryParse(ini.ReadString("RadioAnimation", "PropRotX", RadioPropRotX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out radioAnimReadNumber)) RadioPropRotX = radioAnimReadNumber;
+                if (float.TryParse(ini.ReadString("RadioAnimation", "PropRotY", RadioPropRotY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out radioAnimReadNumber)) RadioPropRotY = radioAnimReadNumber;
+                if (float.TryParse(ini.ReadString("RadioAnimation", "PropRotZ", RadioPropRotZ.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out radioAnimReadNumber)) RadioPropRotZ = radioAnimReadNumber;
 
                 PitStatusEnabled = ini.ReadBoolean("PitAuthorization", "Enabled", PitStatusEnabled);
                 PitEarlySeconds = ini.ReadInt32("PitAuthorization", "EarlySeconds", PitEarlySeconds);
                 double pitReadNumber;
                 // Parsed as a double; a value that does not parse keeps the current chance.
-                if (double.TryParse(ini.ReadString("PitAuthorization", "EarlyAuthorizationChance", PitEarlyAuthorizationChance.ToString()), out pitReadNumber)) PitEarlyAuthorizationChance = pitReadNumber;
+                if (double.TryParse(ini.ReadString("PitAuthorization", "EarlyAuthorizationChance", PitEarlyAuthorizationChance.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out pitReadNumber)) PitEarlyAuthorizationChance = pitReadNumber;
                 PitAuthorizedAfterSeconds = ini.ReadInt32("PitAuthorization", "AuthorizedAfterSeconds", PitAuthorizedAfterSeconds);
                 PitRequestCooldownSeconds = ini.ReadInt32("PitAuthorization", "RequestCooldownSeconds", PitRequestCooldownSeconds);
                 PitAutoHideAfterPursuitSeconds = ini.ReadInt32("PitAuthorization", "AutoHideAfterPursuitSeconds", PitAutoHideAfterPursuitSeconds);
@@ -1103,21 +1105,21 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 VoicePursuitEnabled = ini.ReadBoolean("PursuitDetection", "EnableVoicePursuitStart", VoicePursuitEnabled);
                 // A scratch float for the [PursuitDetection] distances, speed and cone angle.
                 float targetReadNumber;
-                if (float.TryParse(ini.ReadString("PursuitDetection", "SearchRadiusMeters", PursuitSearchRadiusMeters.ToString()), out targetReadNumber)) PursuitSearchRadiusMeters = targetReadNumber;
-                if (float.TryParse(ini.ReadString("PursuitDetection", "MinimumSpeedMph", PursuitMinimumSpeedMph.ToString()), out targetReadNumber)) PursuitMinimumSpeedMph = targetReadNumber;
+                if (float.TryParse(ini.ReadString("PursuitDetection", "SearchRadiusMeters", PursuitSearchRadiusMeters.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out targetReadNumber)) PursuitSearchRadiusMeters = targetReadNumber;
+                if (float.TryParse(ini.ReadString("PursuitDetection", "MinimumSpeedMph", PursuitMinimumSpeedMph.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out targetReadNumber)) PursuitMinimumSpeedMph = targetReadNumber;
                 PursuitIgnoreEmergencyVehicles = ini.ReadBoolean("PursuitDetection", "IgnoreEmergencyVehicles", PursuitIgnoreEmergencyVehicles);
                 PursuitIgnoreParkedVehicles = ini.ReadBoolean("PursuitDetection", "IgnoreParkedVehicles", PursuitIgnoreParkedVehicles);
                 PursuitRequireForwardCone = ini.ReadBoolean("PursuitDetection", "RequireForwardCone", PursuitRequireForwardCone);
-                if (float.TryParse(ini.ReadString("PursuitDetection", "ForwardConeDegrees", PursuitForwardConeDegrees.ToString()), out targetReadNumber)) PursuitForwardConeDegrees = targetReadNumber;
+                if (float.TryParse(ini.ReadString("PursuitDetection", "ForwardConeDegrees", PursuitForwardConeDegrees.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out targetReadNumber)) PursuitForwardConeDegrees = targetReadNumber;
                 PursuitPreferVehicleAhead = ini.ReadBoolean("PursuitDetection", "PreferVehicleAhead", PursuitPreferVehicleAhead);
                 PursuitCreateFallbackBlip = ini.ReadBoolean("PursuitDetection", "CreateFallbackBlip", PursuitCreateFallbackBlip);
                 PursuitRequestBackupAfterStart = ini.ReadBoolean("PursuitDetection", "RequestBackupAfterStart", PursuitRequestBackupAfterStart);
                 PursuitUseSpeedAsPrimaryTarget = ini.ReadBoolean("PursuitDetection", "UseSpeedAsPrimaryTarget", PursuitUseSpeedAsPrimaryTarget);
-                if (float.TryParse(ini.ReadString("PursuitDetection", "MaxTargetDistanceMeters", PursuitMaxTargetDistanceMeters.ToString()), out targetReadNumber)) PursuitMaxTargetDistanceMeters = targetReadNumber;
-                if (float.TryParse(ini.ReadString("PursuitDetection", "MaxLateralMeters", PursuitMaxLateralMeters.ToString()), out targetReadNumber)) PursuitMaxLateralMeters = targetReadNumber;
+                if (float.TryParse(ini.ReadString("PursuitDetection", "MaxTargetDistanceMeters", PursuitMaxTargetDistanceMeters.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out targetReadNumber)) PursuitMaxTargetDistanceMeters = targetReadNumber;
+                if (float.TryParse(ini.ReadString("PursuitDetection", "MaxLateralMeters", PursuitMaxLateralMeters.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out targetReadNumber)) PursuitMaxLateralMeters = targetReadNumber;
                 PursuitPreferCenteredTarget = ini.ReadBoolean("PursuitDetection", "PreferCenteredTarget", PursuitPreferCenteredTarget);
-                if (float.TryParse(ini.ReadString("PursuitDetection", "CenteredStationaryDistanceMeters", PursuitCenteredStationaryDistanceMeters.ToString()), out targetReadNumber)) PursuitCenteredStationaryDistanceMeters = targetReadNumber;
-                if (float.TryParse(ini.ReadString("PursuitDetection", "CenteredStationaryLateralMeters", PursuitCenteredStationaryLateralMeters.ToString()), out targetReadNumber)) PursuitCenteredStationaryLateralMeters = targetReadNumber;
+                if (float.TryParse(ini.ReadString("PursuitDetection", "CenteredStationaryDistanceMeters", PursuitCenteredStationaryDistanceMeters.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out targetReadNumber)) PursuitCenteredStationaryDistanceMeters = targetReadNumber;
+                if (float.TryParse(ini.ReadString("PursuitDetection", "CenteredStationaryLateralMeters", PursuitCenteredStationaryLateralMeters.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out targetReadNumber)) PursuitCenteredStationaryLateralMeters = targetReadNumber;
                 PursuitRequirePulloverTarget = ini.ReadBoolean("PursuitDetection", "RequirePulloverTarget", PursuitRequirePulloverTarget);
                 PursuitAllowWorldFallback = ini.ReadBoolean("PursuitDetection", "AllowWorldFallback", PursuitAllowWorldFallback);
                 PursuitEndAnyActiveLspdfrPursuit = ini.ReadBoolean("PursuitDetection", "EndAnyActiveLspdfrPursuit", PursuitEndAnyActiveLspdfrPursuit);
@@ -1138,7 +1140,7 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 ConfirmDangerousActions = ini.ReadBoolean("Safety", "ConfirmDangerousActions", ConfirmDangerousActions);
                 double dangerousReadNumber;
                 // Assigned only when the text parses as a double.
-                if (double.TryParse(ini.ReadString("Safety", "DangerousActionMinimumConfidence", DangerousActionMinimumConfidence.ToString()), out dangerousReadNumber)) DangerousActionMinimumConfidence = dangerousReadNumber;
+                if (double.TryParse(ini.ReadString("Safety", "DangerousActionMinimumConfidence", DangerousActionMinimumConfidence.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out dangerousReadNumber)) DangerousActionMinimumConfidence = dangerousReadNumber;
 
                 EnableCustomPhrases = ini.ReadBoolean("CustomPhrases", "EnableCustomPhrases", EnableCustomPhrases);
                 CustomPhrasesFile = ini.ReadString("CustomPhrases", "CustomPhrasesFile", CustomPhrasesFile);

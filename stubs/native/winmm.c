@@ -5,9 +5,10 @@
  * buffers in real time (one buffer per buffer-duration) with 16-bit PCM read
  * from the WAV file named by $AIDISPATCH_MIC_WAV (re-read at each
  * waveInStart, played from its start; silence after its end or if unset),
- * then calls the WIM_DATA callback. The callback is always called without
- * any lock held, so it may call waveInAddBuffer. waveInStop/waveInReset/
- * waveInClose join the worker, so headers are never touched afterwards.
+ * then calls the WIM_DATA callback, without any lock held. As on Windows, no
+ * wave function may be called from inside the callback: waveInAddBuffer says
+ * so and refuses. waveInStop/waveInReset/waveInClose join the worker, so
+ * headers are never touched afterwards.
  *
  * Build: gcc -shared -fPIC -O2 -Wall -o libwinmm.so winmm.c -lpthread
  */
@@ -70,6 +71,7 @@ typedef struct {
 
 static pthread_mutex_t g_mu = PTHREAD_MUTEX_INITIALIZER;
 static Dev *g_handles[MAX_HANDLES];
+static __thread int in_callback;     /* set while this thread runs the WIM_DATA callback */
 
 static void say(const char *fmt, ...)
 {
@@ -193,7 +195,9 @@ static void *worker(void *arg)
         d->delivered += h->dwBytesRecorded;
         memmove(d->q, d->q + 1, (size_t)--d->nq * sizeof d->q[0]);
         pthread_mutex_unlock(&d->mu);
+        in_callback = 1;
         if (d->cb) d->cb(d, WIM_DATA, d->inst, h, NULL);  /* no lock held */
+        in_callback = 0;
         pthread_mutex_lock(&d->mu);
     }
     pthread_mutex_unlock(&d->mu);
@@ -270,6 +274,10 @@ int waveInAddBuffer(void *hwi, WAVEHDR *h, unsigned size)
     (void)size;
     if (!d) return MMSYSERR_INVALHANDLE;
     if (!h || !h->lpData || !h->dwBufferLength) return MMSYSERR_INVALPARAM;
+    if (in_callback) {
+        say("waveInAddBuffer called from inside the WIM_DATA callback: refused");
+        return MMSYSERR_ERROR;
+    }
     int rc = MMSYSERR_NOERROR, dup = 0;
     pthread_mutex_lock(&d->mu);
     for (int i = 0; i < d->nq; i++) dup |= d->q[i] == h;

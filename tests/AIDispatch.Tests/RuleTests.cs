@@ -40,6 +40,23 @@ namespace AIDispatch.Tests
             Assert.Equal(1, Settings.MultiUnitMaximumPerRequest);
             Assert.Equal(99, Settings.ContextMemorySeconds);
             Assert.Equal(Keys.Capital, Settings.DispatchTalkKey);
+
+            // Dot decimals read and written the same on a system whose culture uses a decimal comma.
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                LoadIni("[NoSpeechDetection]\nSilenceRmsThreshold=0.02\n[RadioWave]\nX=0.5\n");
+                Assert.Equal(0.02, Settings.SilenceRmsThreshold);
+                Settings.RadioWaveX = 0.25f;
+                CallPrivate(typeof(DispatchRadioUi), "SaveUiSettings");
+                Settings.Load(Path.Combine("plugins", "LSPDFR", "AIDispatch.ini"));
+                Assert.Equal(0.25f, Settings.RadioWaveX);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

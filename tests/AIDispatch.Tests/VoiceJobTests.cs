@@ -48,6 +48,7 @@ namespace AIDispatch.Tests
                 s.WaitFor("Action sent: ~g~run_plate");
                 Assert.Contains("model=models/gemini-2.5-flash-native-audio-preview-12-2025", s.Output);
                 Assert.DoesNotContain(" 0 bytes", audio);
+                Assert.Equal(0, s.Count("inside the WIM_DATA callback"));
                 Assert.Contains("TESTER DEBUG | source=live_tool_call | intent=run_plate | confidence=0.93", s.Log);
             }
         }
