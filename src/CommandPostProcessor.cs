@@ -530,8 +530,8 @@ namespace AIDispatch
             bool clearish = ContainsAny(all,
                 "clear", "code 4", "code four", "10-4", "ten four", "10 4",
                 "all clear", "complete", "completed", "finished", "done",
-                "close", "closing", "terminate", "cancel") ||
-                System.Text.RegularExpressions.Regex.IsMatch(all, @"\bend(ing)?\b");
+                "terminate", "cancel") ||
+                System.Text.RegularExpressions.Regex.IsMatch(all, @"\b(end(ing)?|clos(e|ed|ing))\b");
 
             return mentionsCallout && clearish;
         }

@@ -162,6 +162,7 @@ private static void AskDangerBackupQuantityAndCode()
                         SetNextPromptQuantity(explicitAnswerQty);
                         Logger.Log("Chain answer received: danger_backup_yes_no affirmative quantity=" + explicitAnswerQty + "; asking response code only.");
                         AskBackupResponseCode();
+                        if (_pending != "backup_response_code") ArmBackupResponseCodeSilently(explicitAnswerQty, "response-code prompt audio missing");
                         cmd.Intent = "chain_noop";
                         cmd.Confidence = Math.Max(cmd.Confidence, 0.90);
                         cmd.Source = "chain_intermediate_prompt";
@@ -201,6 +202,7 @@ private static void AskDangerBackupQuantityAndCode()
                     Clear();
                     SetNextPromptQuantity(qty);
                     AskBackupResponseCode();
+                    if (_pending != "backup_response_code") ArmBackupResponseCodeSilently(qty, "response-code prompt audio missing");
                     cmd.Intent = "chain_noop";
                     cmd.Confidence = Math.Max(cmd.Confidence, 0.90);
                     cmd.Source = "chain_intermediate_prompt";

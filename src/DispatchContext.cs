@@ -93,13 +93,15 @@ namespace AIDispatch
                     "no longer need", "cancel backup", "dismiss backup", "back on patrol"
                 });
 
-                if (ContainsAny(t, new[] { "ambulance", "ems", "medic", "medical", "injured", "hurt", "fell down", "i fell", "leg hurts", "person down" }))
+                if (ContainsAny(t, new[] { "ambulance", "medic", "medical", "injured", "hurt", "fell down", "i fell", "leg hurts", "person down" }) ||
+                    System.Text.RegularExpressions.Regex.IsMatch(t, @"\bems\b"))
                     return false;
 
                 if (ContainsAny(t, new[] { "fire", "smoke", "burning", "fire department", "fire truck", "vehicle fire", "trash can" }))
                     return false;
 
-                if (ContainsAny(t, new[] { "tow", "tow truck", "flatbed", "dépanneuse", "depanneuse", "dépannage", "depannage" }))
+                if (ContainsAny(t, new[] { "tow truck", "flatbed", "dépanneuse", "depanneuse", "dépannage", "depannage" }) ||
+                    System.Text.RegularExpressions.Regex.IsMatch(t, @"\btow\b"))
                     return false;
 
                 if (ContainsAny(t, new[] { "plate", "license plate", "licence plate", "ped check", "pet check", "run this guy", "run this person" }))

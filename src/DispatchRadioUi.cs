@@ -79,8 +79,8 @@ namespace AIDispatch
 
         public static void SetPitAuthorized(bool authorized)
         {
-            _pitAuthorized = authorized;
             if (!_pursuitActive) StartPursuitStatus();
+            _pitAuthorized = authorized;
         }
 
         public static double PursuitElapsedSeconds()
@@ -134,7 +134,7 @@ namespace AIDispatch
                 }
 
                 bool replyActive = DateTime.UtcNow < _replyUntilUtc;
-                bool pitVisible = Settings.PitStatusEnabled && _pursuitActive;
+                bool pitVisible = Settings.PitStatusEnabled && (_pursuitActive || (_pursuitEndedUtc != DateTime.MinValue && Settings.PitAutoHideAfterPursuitSeconds > 0));
                 bool widgetVisible;
                 if (Settings.RadioWaveVisibleOnlyWhileTalkKeyHeld)
                     widgetVisible = _menuOpen || IsTalking || Settings.RadioWaveAlwaysVisible;

@@ -113,7 +113,7 @@ namespace AIDispatch
                     }
                 }
 
-                if (prInfo == null && PriorityContains("LSPDFR") && Settings.AllowLspdfrReturnFallback)
+                if (prInfo == null && persona != null && PriorityContains("LSPDFR") && Settings.AllowLspdfrReturnFallback)
                 {
                     prInfo = InspectPedPersona(persona);
                     if (prInfo != null)
@@ -912,17 +912,23 @@ namespace AIDispatch
                     return true;
             }
 
-            if (low.IndexOf("active warrant") >= 0 || low.IndexOf("outstanding warrant") >= 0 || low.IndexOf("warrant issued") >= 0)
+            // The general phrases below count only for the kind of flag the names ask about.
+            string asked = string.Join(" ", names).ToLowerInvariant();
+            bool anyPaperwork = asked.IndexOf("suspicious") >= 0;
+            bool registration = anyPaperwork || asked.IndexOf("registration") >= 0;
+            bool insurance = anyPaperwork || asked.IndexOf("insurance") >= 0;
+
+            if (asked.IndexOf("warrant") >= 0 && (low.IndexOf("active warrant") >= 0 || low.IndexOf("outstanding warrant") >= 0 || low.IndexOf("warrant issued") >= 0))
                 return true;
 
-            if (low.IndexOf("stolen vehicle") >= 0 || low.IndexOf("vehicle is stolen") >= 0 || low.IndexOf("isstolen=true") >= 0)
+            if (asked.IndexOf("stolen") >= 0 && (low.IndexOf("stolen vehicle") >= 0 || low.IndexOf("vehicle is stolen") >= 0 || low.IndexOf("isstolen=true") >= 0))
                 return true;
 
-            if (low.IndexOf("suspicious vehicle") >= 0 || low.IndexOf("uninsured=true") >= 0 ||
-                low.IndexOf("registration=expired") >= 0 || low.IndexOf("insurance=expired") >= 0 ||
-                low.IndexOf("registration=none") >= 0 || low.IndexOf("regstatus=none") >= 0 ||
-                low.IndexOf("insurance=none") >= 0 || low.IndexOf("insstatus=none") >= 0 ||
-                low.IndexOf("unregistered") >= 0 || low.IndexOf("no registration") >= 0 || low.IndexOf("no insurance") >= 0)
+            if ((anyPaperwork && low.IndexOf("suspicious vehicle") >= 0) || (insurance && low.IndexOf("uninsured=true") >= 0) ||
+                (registration && low.IndexOf("registration=expired") >= 0) || (insurance && low.IndexOf("insurance=expired") >= 0) ||
+                (registration && (low.IndexOf("registration=none") >= 0 || low.IndexOf("regstatus=none") >= 0)) ||
+                (insurance && (low.IndexOf("insurance=none") >= 0 || low.IndexOf("insstatus=none") >= 0)) ||
+                (registration && (low.IndexOf("unregistered") >= 0 || low.IndexOf("no registration") >= 0)) || (insurance && low.IndexOf("no insurance") >= 0))
                 return true;
 
             return false;

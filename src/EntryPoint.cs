@@ -218,6 +218,11 @@ namespace AIDispatch
             catch (Exception ex)
             {
                 Logger.Log("StartRecording failed: " + ex);
+                if (_recorder != null)
+                {
+                    _recorder.Dispose();
+                    _recorder = null;
+                }
                 RadioAnimation.Stop();
                 RadioSounds.PlayFail();
                 Game.DisplayNotification("~r~AI Dispatch mic failed~s~~n~" + ex.Message);

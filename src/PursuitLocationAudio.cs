@@ -562,6 +562,9 @@ namespace AIDispatch
             if (!string.IsNullOrWhiteSpace(direction))
                 seq += "+file:AIDispatch/PursuitLocation/direction_" + direction + ".wav";
 
+            if (!string.IsNullOrWhiteSpace(streetKey))
+                seq += "+file:AIDispatch/PursuitLocation/street_" + streetKey + ".wav";
+
             return seq;
         }
 
@@ -746,8 +749,8 @@ namespace AIDispatch
             if (!string.IsNullOrWhiteSpace(ExtractDirection(text))) return true;
             if (!string.IsNullOrWhiteSpace(ExtractStreetKey(text))) return true;
             return ContainsAny(text,
-                "street", "avenue", "boulevard", "drive", "road", "freeway", "highway", "on ", "near ", "at ", "towards", "toward"
-            );
+                "street", "avenue", "boulevard", "drive", "road", "freeway", "highway", "towards", "toward"
+            ) || ContainsWholePhrase(NormalizeSpeech(text), "on") || ContainsWholePhrase(NormalizeSpeech(text), "near") || ContainsWholePhrase(NormalizeSpeech(text), "at");
         }
 
         private static string BuildLocationNote(string direction, string streetDisplay)
@@ -829,7 +832,8 @@ namespace AIDispatch
         private static bool IsPureStatusOrServiceRequest(string text, string intent)
         {
             if (ContainsAny(text,
-                "code 4", "code four", "10-8", "ten eight", "available", "backup", "ems", "ambulance", "fire", "tow", "coroner", "plate check", "ped check"))
+                "code 4", "code four", "10-8", "ten eight", "available", "backup", "ambulance", "fire", "coroner", "plate check", "ped check") ||
+                ContainsWholePhrase(NormalizeSpeech(text), "ems") || ContainsWholePhrase(NormalizeSpeech(text), "tow"))
             {
                 return true;
             }

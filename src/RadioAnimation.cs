@@ -258,7 +258,7 @@ namespace AIDispatch
 
                 try
                 {
-                    NativeFunction.Natives.REQUEST_ANIM_DICT(dict);
+                    RequestAnimDict(dict, 800);
                 }
                 catch
                 {
@@ -395,7 +395,7 @@ namespace AIDispatch
             catch (Exception ex)
             {
                 Logger.Log("RadioAnimation.TryAttachRadioProp failed: " + ex.Message);
-                _propHandle = 0;
+                DeleteRadioProp();
             }
         }
 

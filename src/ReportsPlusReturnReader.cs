@@ -119,12 +119,17 @@ namespace AIDispatch
                         string normalizedName = NormalizeName(name);
                         string normalizedOwner = NormalizeName(owner);
 
+                        // A partial match takes whole words only.
+                        string paddedTarget = " " + target + " ";
+                        string paddedName = " " + normalizedName + " ";
+                        string paddedOwner = " " + normalizedOwner + " ";
+
                         match =
                             (!string.IsNullOrWhiteSpace(normalizedName) &&
-                            (normalizedName == target || normalizedName.IndexOf(target) >= 0 || target.IndexOf(normalizedName) >= 0))
+                            (normalizedName == target || paddedName.IndexOf(paddedTarget) >= 0 || paddedTarget.IndexOf(paddedName) >= 0))
                             ||
                             (!string.IsNullOrWhiteSpace(normalizedOwner) &&
-                            (normalizedOwner == target || normalizedOwner.IndexOf(target) >= 0 || target.IndexOf(normalizedOwner) >= 0));
+                            (normalizedOwner == target || paddedOwner.IndexOf(paddedTarget) >= 0 || paddedTarget.IndexOf(paddedOwner) >= 0));
                     }
                     else
                     {
@@ -201,7 +206,7 @@ namespace AIDispatch
             string parole = Get(map, "isonparole");
             string probation = Get(map, "isonprobation");
 
-            if (IsPositive(wanted) || ContainsAny(wanted, "wanted", "warrant", "active"))
+            if (IsPositive(wanted) || (ContainsAny(wanted, "wanted", "warrant", "active") && !IsNegated(wanted)))
             {
                 info.WarrantOrWanted = true;
             }
@@ -243,7 +248,7 @@ namespace AIDispatch
             string ownerWanted = Get(map, "owneriswanted");
             string ownerLicense = Get(map, "ownerlicensestate");
 
-            if (IsPositive(stolen) || ContainsAny(stolen, "stolen"))
+            if (IsPositive(stolen) || (ContainsAny(stolen, "stolen") && !IsNegated(stolen)))
             {
                 info.Stolen = true;
             }
@@ -258,7 +263,7 @@ namespace AIDispatch
                 info.InsuranceIssue = true;
             }
 
-            if (IsPositive(ownerWanted) || ContainsAny(ownerWanted, "wanted", "warrant", "active"))
+            if (IsPositive(ownerWanted) || (ContainsAny(ownerWanted, "wanted", "warrant", "active") && !IsNegated(ownerWanted)))
             {
                 info.OwnerWanted = true;
             }
@@ -438,6 +443,13 @@ namespace AIDispatch
                 s == "active" ||
                 s == "wanted" ||
                 s == "stolen";
+        }
+
+        private static bool IsNegated(string value)
+        {
+            // "not wanted", "no warrant", "warrant inactive", "not stolen".
+            return !string.IsNullOrWhiteSpace(value) &&
+                System.Text.RegularExpressions.Regex.IsMatch(value, @"\b(not|no|inactive)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
 
         private static bool IsBadStatus(string value)

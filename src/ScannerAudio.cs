@@ -714,44 +714,44 @@ namespace AIDispatch
                 return Settings.ScannerPitDeniedAudio;
             }
 
-            if (intent.StartsWith("request_ems"))
+            if (intent.StartsWith("request_ems") && Settings.PlayAudioForBackupRequests)
             {
                 return Settings.ScannerEmsAudio;
             }
 
-            if (intent.StartsWith("request_fire"))
+            if (intent.StartsWith("request_fire") && Settings.PlayAudioForBackupRequests)
             {
                 return Settings.ScannerFireAudio;
             }
 
-            if (intent == "request_tow")
+            if (intent == "request_tow" && Settings.PlayAudioForBackupRequests)
             {
                 return Settings.ScannerTowAudio;
             }
 
-            if (intent == "request_coroner")
+            if (intent == "request_coroner" && Settings.PlayAudioForBackupRequests)
             {
                 return Settings.ScannerCoronerAudio;
             }
 
-            if (intent == "request_prisoner_transport")
+            if (intent == "request_prisoner_transport" && Settings.PlayAudioForBackupRequests)
             {
                 return Settings.ScannerPrisonerTransportAudio;
             }
 
-            if (intent == "request_air_pursuit" || intent == "request_noose_air_pursuit")
+            if ((intent == "request_air_pursuit" || intent == "request_noose_air_pursuit") && Settings.PlayAudioForBackupRequests)
             {
                 return Settings.ScannerAirSupportAudio;
             }
 
-            if (intent == "request_spike_strips")
+            if (intent == "request_spike_strips" && Settings.PlayAudioForBackupRequests)
             {
                 return Settings.ScannerSpikeStripsAudio;
             }
 
-            if (intent == "traffic_control_stop" ||
+            if ((intent == "traffic_control_stop" ||
                 intent == "traffic_control_slow" ||
-                intent == "traffic_control_clear")
+                intent == "traffic_control_clear") && Settings.PlayAudioForTrafficControl)
             {
                 return Settings.ScannerTrafficControlAudio;
             }

@@ -129,8 +129,8 @@ namespace AIDispatch
 
                 bool trafficStopContext = ContainsAny(all, new[]
                 {
-                    "show me", "mark me", "i am", "i'm", "im", "on a traffic stop", "making a traffic stop"
-                });
+                    "show me", "mark me", "i am", "i'm", "on a traffic stop", "making a traffic stop"
+                }) || System.Text.RegularExpressions.Regex.IsMatch(all, @"\bim\b");
 
                 if (backupRequest && !trafficStopContext) return false;
 
@@ -229,12 +229,11 @@ namespace AIDispatch
                     "code four",
                     "10-8",
                     "ten eight",
-                    "available",
                     "back on patrol",
                     "back available",
                     "clear",
                     "code four"
-                });
+                }) || System.Text.RegularExpressions.Regex.IsMatch(all, @"\bavailable\b");
 
                 if (mentionsTrafficStop && (statusIntent || clearWords)) return true;
 

@@ -211,6 +211,10 @@ namespace AIDispatch.Tests
 
             Assert.True((bool)CallPrivate(typeof(DispatchReturnChainManager), "HasPositiveDangerFlag", "isstolen=True; owner=x", new[] { "stolen" }));
             Assert.False((bool)CallPrivate(typeof(DispatchReturnChainManager), "HasPositiveDangerFlag", "stolen=false; registration=valid", new[] { "stolen" }));
+            // A paperwork-only return flags registration, and not stolen, owner or insurance.
+            Assert.True((bool)CallPrivate(typeof(DispatchReturnChainManager), "HasPositiveDangerFlag", "registration=expired; insurance=valid", new[] { "registration=expired", "unregistered" }));
+            foreach (string[] names in new[] { new[] { "stolen", "isstolen" }, new[] { "ownerwanted", "owner warrant" }, new[] { "ownerlicense" }, new[] { "insurance=expired", "uninsured" } })
+                Assert.False((bool)CallPrivate(typeof(DispatchReturnChainManager), "HasPositiveDangerFlag", "registration=expired; insurance=valid", names));
         }
 
         [Fact]

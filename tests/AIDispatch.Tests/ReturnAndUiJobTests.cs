@@ -45,13 +45,14 @@ namespace AIDispatch.Tests
                 { "lspdfr/audio/scanner/AIDispatch/Status/status_busy.wav", "300" },
                 { "lspdfr/audio/scanner/AIDispatch/Services/tow_requested.wav", "300" }
             };
-            using (HostSession s = new HostSession("", new[] { R("status_busy", "show me busy"), R("request_tow", "send me a tow truck") }, files))
+            // [ScannerAudio] PlayAudioForBackupRequests is off by default, so the tow request has no clip.
+            using (HostSession s = new HostSession("", new[] { R("request_tow", "send me a tow truck"), R("status_busy", "show me busy") }, files))
             {
                 s.Ready().Talk();
-                s.WaitForLog("Played custom scanner WAV: lspdfr/audio/scanner/AIDispatch/Status/status_busy.wav");
-                s.Talk();
                 s.WaitFor("[PR] BackupDispatchAPI.RequestTowServiceBackup()");
-                s.WaitForLog("Played custom scanner WAV: lspdfr/audio/scanner/AIDispatch/Services/tow_requested.wav");
+                s.Talk();
+                s.WaitForLog("Played custom scanner WAV: lspdfr/audio/scanner/AIDispatch/Status/status_busy.wav");
+                Assert.DoesNotContain("tow_requested.wav", s.Log);
             }
         }
 

@@ -74,6 +74,11 @@ namespace AIDispatch.Tests
             Assert.Equal("accept_callout", Apply("status_busy", "I'll take it").Intent);
             Assert.Equal("clear_callout", Apply("status_available", "end the call").Intent);
             Assert.Equal("request_ems_code2", Apply("request_ems_code2", "send EMS code 2 to the call for a cut hand").Intent);
+            Assert.Equal("accept_callout", Apply("accept_callout", "I'm closest, I'll take the call").Intent);
+            Assert.Equal("traffic_stop_location", Apply("status_busy", "I'm on a traffic stop and unavailable").Intent);
+            Assert.Equal("request_local_code3", Apply("request_local_code3", "send backup to my traffic stop code 3 immediately").Intent);
+            CallPrivate(typeof(PursuitLocationAudio), "ArmPending", "vehicle_description", 18);
+            Assert.Equal("pursuit_vehicle_description", Apply("unknown", "it seems to be a red sedan").Intent);
         }
 
         [Fact]
