@@ -252,8 +252,9 @@ namespace AIDispatch
                         start = Math.Max(0, start - pad);
                         end = Math.Min(sampleCount - 1, end + pad);
                         // Keep whole frames, so interleaved channels stay in order.
-                        start -= start % Math.Max(1, channels);
-                        end = Math.Min(sampleCount - 1, end - end % Math.Max(1, channels) + Math.Max(1, channels) - 1);
+                        int frame = Math.Max(1, channels);
+                        start -= start % frame;
+                        end = Math.Min(sampleCount - 1, end - end % frame + frame - 1);
                         int newCount = end - start + 1;
                         short[] trimmed = new short[newCount];
                         Array.Copy(samples, start, trimmed, 0, newCount);

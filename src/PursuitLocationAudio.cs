@@ -748,9 +748,10 @@ namespace AIDispatch
         {
             if (!string.IsNullOrWhiteSpace(ExtractDirection(text))) return true;
             if (!string.IsNullOrWhiteSpace(ExtractStreetKey(text))) return true;
+            string words = NormalizeSpeech(text);
             return ContainsAny(text,
                 "street", "avenue", "boulevard", "drive", "road", "freeway", "highway", "towards", "toward"
-            ) || ContainsWholePhrase(NormalizeSpeech(text), "on") || ContainsWholePhrase(NormalizeSpeech(text), "near") || ContainsWholePhrase(NormalizeSpeech(text), "at");
+            ) || ContainsWholePhrase(words, "on") || ContainsWholePhrase(words, "near") || ContainsWholePhrase(words, "at");
         }
 
         private static string BuildLocationNote(string direction, string streetDisplay)
@@ -831,9 +832,10 @@ namespace AIDispatch
 
         private static bool IsPureStatusOrServiceRequest(string text, string intent)
         {
+            string words = NormalizeSpeech(text);
             if (ContainsAny(text,
                 "code 4", "code four", "10-8", "ten eight", "available", "backup", "ambulance", "fire", "coroner", "plate check", "ped check") ||
-                ContainsWholePhrase(NormalizeSpeech(text), "ems") || ContainsWholePhrase(NormalizeSpeech(text), "tow"))
+                ContainsWholePhrase(words, "ems") || ContainsWholePhrase(words, "tow"))
             {
                 return true;
             }
