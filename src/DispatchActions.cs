@@ -2655,72 +2655,72 @@ namespace AIDispatch
                 return false;
             }
 
-            string i = intent.Trim().ToLowerInvariant();
-            code = ParseResponseCode(i);
+            string normalizedIntent = intent.Trim().ToLowerInvariant();
+            code = ParseResponseCode(normalizedIntent);
 
-            if (i.StartsWith("request_local_code") || i.StartsWith("request_traffic_stop_backup_code"))
+            if (normalizedIntent.StartsWith("request_local_code") || normalizedIntent.StartsWith("request_traffic_stop_backup_code"))
             {
                 unit = EBackupUnit.Local;
                 return true;
             }
-            if (i.StartsWith("request_state_code"))
+            if (normalizedIntent.StartsWith("request_state_code"))
             {
                 unit = EBackupUnit.State;
                 return true;
             }
-            if (i.StartsWith("request_female_code"))
+            if (normalizedIntent.StartsWith("request_female_code"))
             {
                 unit = EBackupUnit.FemaleUnit;
                 return true;
             }
-            if (i.StartsWith("request_state_female_code"))
+            if (normalizedIntent.StartsWith("request_state_female_code"))
             {
                 unit = EBackupUnit.FemaleStateBackup;
                 return true;
             }
-            if (i.StartsWith("request_k9_code") || i.StartsWith("request_traffic_stop_k9_code"))
+            if (normalizedIntent.StartsWith("request_k9_code") || normalizedIntent.StartsWith("request_traffic_stop_k9_code"))
             {
                 unit = EBackupUnit.K9;
                 return true;
             }
-            if (i.StartsWith("request_state_k9_code"))
+            if (normalizedIntent.StartsWith("request_state_k9_code"))
             {
                 unit = EBackupUnit.StateK9;
                 return true;
             }
-            if (i.StartsWith("request_ems_code"))
+            if (normalizedIntent.StartsWith("request_ems_code"))
             {
                 unit = EBackupUnit.EMS;
                 return true;
             }
-            if (i.StartsWith("request_fire_code"))
+            if (normalizedIntent.StartsWith("request_fire_code"))
             {
                 unit = EBackupUnit.Fire;
                 return true;
             }
-            if (i.StartsWith("request_swat_code"))
+            if (normalizedIntent.StartsWith("request_swat_code"))
             {
                 unit = EBackupUnit.SWAT;
                 return true;
             }
-            if (i.StartsWith("request_noose_code"))
+            if (normalizedIntent.StartsWith("request_noose_code"))
             {
                 unit = EBackupUnit.NOOSE;
                 return true;
             }
-            if (i == "request_tow")
+            if (normalizedIntent == "request_tow")
             {
                 unit = EBackupUnit.Tow;
                 code = Backup.Entities.EBackupResponseCode.Code1;
                 return true;
             }
-            if (i == "request_coroner")
+            if (normalizedIntent == "request_coroner")
             {
                 unit = EBackupUnit.Coroner;
                 code = Backup.Entities.EBackupResponseCode.Code1;
                 return true;
             }
-            if (i == "request_animal_control")
+            if (normalizedIntent == "request_animal_control")
             {
                 unit = EBackupUnit.Animal;
                 code = Backup.Entities.EBackupResponseCode.Code1;
@@ -2737,12 +2737,12 @@ namespace AIDispatch
                 return Backup.Entities.EBackupResponseCode.Code2;
             }
 
-            string i = intent.ToLowerInvariant();
-            if (i.IndexOf("code1") >= 0 || i.IndexOf("code_1") >= 0 || i.EndsWith("code1"))
+            string normalizedIntent = intent.ToLowerInvariant();
+            if (normalizedIntent.IndexOf("code1") >= 0 || normalizedIntent.IndexOf("code_1") >= 0 || normalizedIntent.EndsWith("code1"))
             {
                 return Backup.Entities.EBackupResponseCode.Code1;
             }
-            if (i.IndexOf("code3") >= 0 || i.IndexOf("code_3") >= 0 || i.EndsWith("code3"))
+            if (normalizedIntent.IndexOf("code3") >= 0 || normalizedIntent.IndexOf("code_3") >= 0 || normalizedIntent.EndsWith("code3"))
             {
                 return Backup.Entities.EBackupResponseCode.Code3;
             }

@@ -16,20 +16,20 @@ namespace AIDispatch
                 if (!Settings.ContextMemoryEnabled) return;
                 if (string.IsNullOrWhiteSpace(intent)) return;
 
-                string i = intent.Trim().ToLowerInvariant();
-                _lastIntent = i;
+                string normalizedIntent = intent.Trim().ToLowerInvariant();
+                _lastIntent = normalizedIntent;
                 _lastHeard = Clean(heardText);
                 _lastCommandUtc = DateTime.UtcNow;
 
-                if (i == "status_traffic_stop" || i == "traffic_stop_location" || i == "traffic_stop_vehicle_description" || i.StartsWith("request_traffic_stop"))
+                if (normalizedIntent == "status_traffic_stop" || normalizedIntent == "traffic_stop_location" || normalizedIntent == "traffic_stop_vehicle_description" || normalizedIntent.StartsWith("request_traffic_stop"))
                     _lastScene = "traffic_stop";
-                else if (i == "status_subject_fleeing" || i == "request_pursuit_backup" || i == "request_air_pursuit" || i == "request_spike_strips" || i == "request_pit" || i == "request_pit_maneuver")
+                else if (normalizedIntent == "status_subject_fleeing" || normalizedIntent == "request_pursuit_backup" || normalizedIntent == "request_air_pursuit" || normalizedIntent == "request_spike_strips" || normalizedIntent == "request_pit" || normalizedIntent == "request_pit_maneuver")
                     _lastScene = "pursuit";
-                else if (i == "status_code6" || i == "status_investigating")
+                else if (normalizedIntent == "status_code6" || normalizedIntent == "status_investigating")
                     _lastScene = "investigation";
-                else if (i == "status_transporting" || i == "status_enroute_jail" || i == "request_prisoner_transport")
+                else if (normalizedIntent == "status_transporting" || normalizedIntent == "status_enroute_jail" || normalizedIntent == "request_prisoner_transport")
                     _lastScene = "transport";
-                else if (i == "traffic_stop_code4" || i == "code_four" || i == "status_clear" || i == "status_available" || i == "status_10_8" || i == "end_pursuit")
+                else if (normalizedIntent == "traffic_stop_code4" || normalizedIntent == "code_four" || normalizedIntent == "status_clear" || normalizedIntent == "status_available" || normalizedIntent == "status_10_8" || normalizedIntent == "end_pursuit")
                     _lastScene = "";
 
                 Logger.Log("Context memory updated: scene=" + _lastScene + " lastIntent=" + _lastIntent + " heard='" + Shorten(_lastHeard, 90) + "'");

@@ -118,9 +118,9 @@ namespace AIDispatch
                 if (string.IsNullOrWhiteSpace(all)) all = "";
                 all = all.ToLowerInvariant();
 
-                string i = intent == null ? "" : intent.Trim().ToLowerInvariant();
+                string normalizedIntent = intent == null ? "" : intent.Trim().ToLowerInvariant();
 
-                if (i.StartsWith("request_traffic_stop")) return false;
+                if (normalizedIntent.StartsWith("request_traffic_stop")) return false;
 
                 bool backupRequest = ContainsAny(all, new[]
                 {
@@ -134,7 +134,7 @@ namespace AIDispatch
 
                 if (backupRequest && !trafficStopContext) return false;
 
-                if (i == "status_traffic_stop") return true;
+                if (normalizedIntent == "status_traffic_stop") return true;
 
                 bool mentionsTrafficStop = ContainsAny(all, new[]
                 {
@@ -184,7 +184,7 @@ namespace AIDispatch
                 if (string.IsNullOrWhiteSpace(all)) all = "";
                 all = all.ToLowerInvariant();
 
-                string i = intent == null ? "" : intent.Trim().ToLowerInvariant();
+                string normalizedIntent = intent == null ? "" : intent.Trim().ToLowerInvariant();
 
                 bool directClear = ContainsAny(all, new[]
                 {
@@ -218,10 +218,10 @@ namespace AIDispatch
                 });
 
                 bool statusIntent =
-                    i == "code_four" ||
-                    i == "status_clear" ||
-                    i == "status_available" ||
-                    i == "status_10_8";
+                    normalizedIntent == "code_four" ||
+                    normalizedIntent == "status_clear" ||
+                    normalizedIntent == "status_available" ||
+                    normalizedIntent == "status_10_8";
 
                 bool clearWords = ContainsAny(all, new[]
                 {
