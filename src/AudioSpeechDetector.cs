@@ -42,7 +42,7 @@ namespace AIDispatch
                 for (int i = 0; i < sampleCount; i++)
                 {
                     short s = BitConverter.ToInt16(pcm, i * 2);
-                    double abs = (double)Math.Abs((int)s);
+                    double abs = Math.Abs((int)s);
                     if (abs > peak) peak = abs;
                     sumSquares += (double)s * (double)s;
                     if (abs < silenceLimit) silent++;

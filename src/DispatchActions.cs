@@ -121,7 +121,7 @@ namespace AIDispatch
                 {
                     // --- Information / dispatch checks ---
                     case "run_nearest_ped":
-                        return RunPedCheckImproved();
+                        return RunPedCheck();
 
                     case "run_nearest_vehicle":
                         InfoDispatchAPI.RunNearestVehicleThroughDispatch(true);
@@ -1002,7 +1002,7 @@ namespace AIDispatch
                 try { playerVeh = playerChar.CurrentVehicle; } catch { }
 
                 Entity origin = (playerVeh != null && playerVeh.Exists()) ? (Entity)playerVeh : (Entity)playerChar;
-                Vector3 origin3 = origin.Position;
+                Vector3 originPosition = origin.Position;
 
                 // Heading vector. 0 deg = north/+Y, 90 deg = east/+X.
                 float radians = origin.Heading * (float)(Math.PI / 180.0);
@@ -1042,7 +1042,7 @@ namespace AIDispatch
                         continue;
                     }
 
-                    float dist = Vector3.Distance(origin3, v.Position);
+                    float dist = Vector3.Distance(originPosition, v.Position);
                     if (dist > maxDistance)
                     {
                         rejected++;
@@ -1071,7 +1071,7 @@ namespace AIDispatch
                         continue;
                     }
 
-                    Vector3 delta = v.Position - origin3;
+                    Vector3 delta = v.Position - originPosition;
                     float mag = (float)Math.Sqrt(delta.X * delta.X + delta.Y * delta.Y);
                     if (mag <= 0.01f)
                     {
@@ -1488,7 +1488,7 @@ namespace AIDispatch
         }
 
 
-        private static bool RunPedCheckImproved()
+        private static bool RunPedCheck()
         {
             try
             {
@@ -2015,11 +2015,9 @@ namespace AIDispatch
                 TryGetCalloutAcceptanceStateString(out stateBefore);
                 Logger.Log("Voice accept_callout started. acceptanceStateBefore='" + stateBefore + "'");
 
-                bool keyOk = false;
                 if (Settings.CalloutAcceptUseKeyFallback)
                 {
-                    keyOk = TrySendCalloutAcceptKeyFallback();
-                    if (keyOk)
+                    if (TrySendCalloutAcceptKeyFallback())
                     {
                         WaitCalloutVerifyDelay();
                         bool verified = TryVerifyCalloutAccepted();
@@ -2047,11 +2045,9 @@ namespace AIDispatch
                     }
                 }
 
-                bool apiOk = false;
                 if (Settings.CalloutAcceptPreferApi)
                 {
-                    apiOk = TryAcceptPendingCalloutApi();
-                    if (apiOk)
+                    if (TryAcceptPendingCalloutApi())
                     {
                         WaitCalloutVerifyDelay();
                         TrySetWaypointToCurrentCalloutDelayed();
@@ -2139,13 +2135,13 @@ namespace AIDispatch
                     }
                 }
 
-                System.Reflection.MethodInfo cur = functionsType.GetMethod("GetCurrentCallout", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
-                if (cur != null && cur.GetParameters().Length == 0)
+                System.Reflection.MethodInfo getCurrentCallout = functionsType.GetMethod("GetCurrentCallout", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+                if (getCurrentCallout != null && getCurrentCallout.GetParameters().Length == 0)
                 {
-                    object curResult = cur.Invoke(null, null);
-                    if (curResult != null)
+                    object callout = getCurrentCallout.Invoke(null, null);
+                    if (callout != null)
                     {
-                        Logger.Log("Callout accept verify: GetCurrentCallout returned " + curResult.GetType().FullName);
+                        Logger.Log("Callout accept verify: GetCurrentCallout returned " + callout.GetType().FullName);
                         return true;
                     }
                 }
@@ -2534,11 +2530,9 @@ namespace AIDispatch
 
                 int bestIndex = 0;
                 float bestDistance = float.MaxValue;
-                int i;
-                float d;
-                for (i = 0; i < locations.Length; i++)
+                for (int i = 0; i < locations.Length; i++)
                 {
-                    d = Vector3.Distance(playerPos, locations[i].Position);
+                    float d = Vector3.Distance(playerPos, locations[i].Position);
                     if (d < bestDistance)
                     {
                         bestDistance = d;

@@ -429,9 +429,9 @@ namespace AIDispatch
             float x = Settings.RadioWaveX + Settings.RadioWavePitOffsetX;
             float y = Settings.RadioWaveY + Settings.RadioWaveHeight * s * 0.72f + Settings.RadioWavePitOffsetY;
             float w = Settings.RadioWaveWidth * s;
-            float bg = Math.Max(0.020f, Settings.RadioWaveHeight * s * 0.34f);
+            float backgroundHeight = Math.Max(0.020f, Settings.RadioWaveHeight * s * 0.34f);
             int alpha = _menuOpen ? Settings.RadioWaveEditAlpha : Settings.RadioWaveAlpha;
-            DrawRect(x, y + 0.010f * s, w, bg, Settings.RadioWaveBackgroundR, Settings.RadioWaveBackgroundG, Settings.RadioWaveBackgroundB, alpha);
+            DrawRect(x, y + 0.010f * s, w, backgroundHeight, Settings.RadioWaveBackgroundR, Settings.RadioWaveBackgroundG, Settings.RadioWaveBackgroundB, alpha);
             DrawPitStatus(x, y, s, true);
         }
 
@@ -459,7 +459,7 @@ namespace AIDispatch
             if (bars < 6) bars = 6;
             if (bars > 64) bars = 64;
 
-            float slotW = totalW / (float)bars;
+            float slotW = totalW / bars;
             float barW = Math.Max(0.001f, slotW * Settings.RadioWaveBarWidthFactor);
 
             double t = Game.GameTime / 1000.0;
@@ -472,7 +472,7 @@ namespace AIDispatch
 
             for (int i = 0; i < bars; i++)
             {
-                double phase = (double)i * 0.55 + t * Settings.RadioWaveAnimationSpeed;
+                double phase = i * 0.55 + t * Settings.RadioWaveAnimationSpeed;
                 float wave1 = (float)((Math.Sin(phase) + 1.0) * 0.5);
                 float wave2 = (float)((Math.Sin(phase * 2.13 + 1.7) + 1.0) * 0.5);
                 float mixed = 0.25f + wave1 * 0.55f + wave2 * 0.20f;
@@ -497,30 +497,30 @@ namespace AIDispatch
         {
             try
             {
-                float ex = 0.020f;
-                float ey = 0.145f;
+                float editorX = 0.020f;
+                float editorY = 0.145f;
                 float w = 0.320f;
                 float h = 0.365f;
 
-                DrawRect(ex + w / 2f, ey + h / 2f, w, h, 0, 0, 0, 170);
-                DrawRect(ex + w / 2f, ey + 0.028f, w, 0.050f, 8, 18, 28, 225);
+                DrawRect(editorX + w / 2f, editorY + h / 2f, w, h, 0, 0, 0, 170);
+                DrawRect(editorX + w / 2f, editorY + 0.028f, w, 0.050f, 8, 18, 28, 225);
 
-                DrawTextStroke("AI Dispatch Editor", ex + 0.014f, ey + 0.006f, 0.390f, 255, 255, 255, 245, false);
-                DrawTextStroke("HUD Widgets", ex + 0.015f, ey + 0.055f, 0.265f, 165, 205, 235, 245, false);
+                DrawTextStroke("AI Dispatch Editor", editorX + 0.014f, editorY + 0.006f, 0.390f, 255, 255, 255, 245, false);
+                DrawTextStroke("HUD Widgets", editorX + 0.015f, editorY + 0.055f, 0.265f, 165, 205, 235, 245, false);
 
-                DrawEditorLine(0, "Radio Widget", "Scale " + Settings.RadioWaveScale.ToString("0.00"), ex + 0.015f, ey + 0.080f);
-                DrawEditorLine(1, "Top Text", "Scale " + Settings.RadioWaveLabelTextScale.ToString("0.00"), ex + 0.015f, ey + 0.110f);
-                DrawEditorLine(2, "PIT Text", "Scale " + Settings.RadioWavePitTextScale.ToString("0.00"), ex + 0.015f, ey + 0.140f);
-                DrawEditorLine(3, "Wave Bars", "Scale " + Settings.RadioWaveBarsScale.ToString("0.00"), ex + 0.015f, ey + 0.170f);
-                DrawEditorLine(4, "Status Dot", "Scale " + Settings.StatusWidgetScale.ToString("0.00"), ex + 0.015f, ey + 0.200f);
+                DrawEditorLine(0, "Radio Widget", "Scale " + Settings.RadioWaveScale.ToString("0.00"), editorX + 0.015f, editorY + 0.080f);
+                DrawEditorLine(1, "Top Text", "Scale " + Settings.RadioWaveLabelTextScale.ToString("0.00"), editorX + 0.015f, editorY + 0.110f);
+                DrawEditorLine(2, "PIT Text", "Scale " + Settings.RadioWavePitTextScale.ToString("0.00"), editorX + 0.015f, editorY + 0.140f);
+                DrawEditorLine(3, "Wave Bars", "Scale " + Settings.RadioWaveBarsScale.ToString("0.00"), editorX + 0.015f, editorY + 0.170f);
+                DrawEditorLine(4, "Status Dot", "Scale " + Settings.StatusWidgetScale.ToString("0.00"), editorX + 0.015f, editorY + 0.200f);
 
-                DrawTextStroke("Options", ex + 0.015f, ey + 0.238f, 0.265f, 165, 205, 235, 245, false);
-                DrawEditorLine(5, "Debug Popups", Settings.DebugNotifications ? "ON" : "OFF", ex + 0.015f, ey + 0.263f);
-                DrawEditorLine(6, "Radio Widget", Settings.RadioWaveWidgetVisible ? "ON" : "OFF", ex + 0.015f, ey + 0.293f);
-                DrawTextStroke("Anim: " + RadioAnimation.DisplayMode(Settings.RadioAnimationMode), ex + 0.015f, ey + 0.326f, 0.260f, 205, 230, 255, 245, false);
+                DrawTextStroke("Options", editorX + 0.015f, editorY + 0.238f, 0.265f, 165, 205, 235, 245, false);
+                DrawEditorLine(5, "Debug Popups", Settings.DebugNotifications ? "ON" : "OFF", editorX + 0.015f, editorY + 0.263f);
+                DrawEditorLine(6, "Radio Widget", Settings.RadioWaveWidgetVisible ? "ON" : "OFF", editorX + 0.015f, editorY + 0.293f);
+                DrawTextStroke("Anim: " + RadioAnimation.DisplayMode(Settings.RadioAnimationMode), editorX + 0.015f, editorY + 0.326f, 0.260f, 205, 230, 255, 245, false);
 
-                DrawTextStroke("Tab/Up/Down: Select  Enter: Toggle  Wheel: Scale", ex + 0.015f, ey + 0.346f, 0.215f, 235, 235, 235, 235, false);
-                DrawTextStroke("Mouse: Move  PgUp/PgDn: Anim  F12: Save/Close", ex + 0.015f, ey + 0.364f, 0.215f, 235, 235, 235, 235, false);
+                DrawTextStroke("Tab/Up/Down: Select  Enter: Toggle  Wheel: Scale", editorX + 0.015f, editorY + 0.346f, 0.215f, 235, 235, 235, 235, false);
+                DrawTextStroke("Mouse: Move  PgUp/PgDn: Anim  F12: Save/Close", editorX + 0.015f, editorY + 0.364f, 0.215f, 235, 235, 235, 235, false);
             }
             catch
             {

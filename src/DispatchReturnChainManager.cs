@@ -101,47 +101,47 @@ namespace AIDispatch
 
                 object persona = TryGetPersona(ped);
                 string pedName = GetPedNameFromPersona(persona);
-                PedReturnInfo prInfo = null;
+                PedReturnInfo returnInfo = null;
 
                 if (PriorityContains("ReportsPlus"))
                 {
                     ReportsPlusReturnInfo rp = ReportsPlusReturnReader.TryFindPedByName(pedName);
                     if (rp.Found)
                     {
-                        prInfo = PedInfoFromReportsPlus(rp);
+                        returnInfo = PedInfoFromReportsPlus(rp);
                         Logger.Log("Ped return chain ReportsPlus match: " + Shorten(rp.Evidence, 260) + " file=" + rp.SourceFile);
                     }
                 }
 
-                if (prInfo == null && persona != null && PriorityContains("LSPDFR") && Settings.AllowLspdfrReturnFallback)
+                if (returnInfo == null && persona != null && PriorityContains("LSPDFR") && Settings.AllowLspdfrReturnFallback)
                 {
-                    prInfo = InspectPedPersona(persona);
-                    if (prInfo != null)
-                        prInfo.Source = "LSPDFR persona fallback after PR event";
+                    returnInfo = InspectPedPersona(persona);
+                    if (returnInfo != null)
+                        returnInfo.Source = "LSPDFR persona fallback after PR event";
                 }
 
-                if (prInfo == null)
+                if (returnInfo == null)
                 {
                     Logger.Log("Ped return chain skipped: no PR-readable result object and no allowed ReportsPlus/LSPDFR match. pedName=" + pedName);
                     return;
                 }
 
-                Logger.Log("Ped return chain inspected source=" + prInfo.Source +
-                           " warrantWanted=" + prInfo.WarrantOrWanted +
-                           " licenseIssue=" + prInfo.LicenseIssue +
-                           " licenseState=" + prInfo.LicenseState +
-                           " evidence=" + Shorten(prInfo.Evidence, 260));
-                if (prInfo.WarrantOrWanted)
+                Logger.Log("Ped return chain inspected source=" + returnInfo.Source +
+                           " warrantWanted=" + returnInfo.WarrantOrWanted +
+                           " licenseIssue=" + returnInfo.LicenseIssue +
+                           " licenseState=" + returnInfo.LicenseState +
+                           " evidence=" + Shorten(returnInfo.Evidence, 260));
+                if (returnInfo.WarrantOrWanted)
                 {
-                    PlayDangerAndAskBackup("danger_ped_warrant", "Ped return indicates warrant/wanted status. source=" + prInfo.Source, false, returnSequence);
+                    PlayDangerAndAskBackup("danger_ped_warrant", "Ped return indicates warrant/wanted status. source=" + returnInfo.Source, false, returnSequence);
                 }
-                else if (prInfo.LicenseIssue)
+                else if (returnInfo.LicenseIssue)
                 {
-                    PlayDangerAndAskBackup(PickPedLicenseDangerAudioKey(prInfo), "Ped return indicates license issue: " + prInfo.LicenseState + " source=" + prInfo.Source, false, returnSequence);
+                    PlayDangerAndAskBackup(PickPedLicenseDangerAudioKey(returnInfo), "Ped return indicates license issue: " + returnInfo.LicenseState + " source=" + returnInfo.Source, false, returnSequence);
                 }
                 else
                 {
-                    PlayCleanReturn(PickCleanPedAudioKey(prInfo), "Ped return clean. source=" + prInfo.Source, false, returnSequence);
+                    PlayCleanReturn(PickCleanPedAudioKey(returnInfo), "Ped return clean. source=" + returnInfo.Source, false, returnSequence);
                 }
             }
             catch (Exception ex)
@@ -165,85 +165,85 @@ namespace AIDispatch
                 string plate = "";
                 try { plate = vehicle.LicensePlate; } catch { }
 
-                VehicleReturnInfo prInfo = null;
+                VehicleReturnInfo returnInfo = null;
 
                 if (PriorityContains("ReportsPlus"))
                 {
                     ReportsPlusReturnInfo rp = ReportsPlusReturnReader.TryFindVehicleByPlate(plate);
                     if (rp.Found)
                     {
-                        prInfo = VehicleInfoFromReportsPlus(rp);
+                        returnInfo = VehicleInfoFromReportsPlus(rp);
                         Logger.Log("Vehicle return chain ReportsPlus match: " + Shorten(rp.Evidence, 260) + " file=" + rp.SourceFile);
                     }
                 }
 
-                if (prInfo == null && PriorityContains("LSPDFR") && Settings.AllowLspdfrReturnFallback)
+                if (returnInfo == null && PriorityContains("LSPDFR") && Settings.AllowLspdfrReturnFallback)
                 {
-                    prInfo = InspectVehicle(vehicle);
-                    if (prInfo != null)
-                        prInfo.Source = "LSPDFR vehicle fallback after PR event";
+                    returnInfo = InspectVehicle(vehicle);
+                    if (returnInfo != null)
+                        returnInfo.Source = "LSPDFR vehicle fallback after PR event";
                 }
 
-                if (prInfo == null)
+                if (returnInfo == null)
                 {
                     Logger.Log("Vehicle return chain skipped: no PR-readable result object and no allowed ReportsPlus/LSPDFR match. plate=" + plate);
                     return;
                 }
 
-                Logger.Log("Vehicle return chain inspected source=" + prInfo.Source +
-                           " stolen=" + prInfo.Stolen +
-                           " suspicious=" + prInfo.Suspicious +
-                           " evidence=" + Shorten(prInfo.Evidence, 260));
+                Logger.Log("Vehicle return chain inspected source=" + returnInfo.Source +
+                           " stolen=" + returnInfo.Stolen +
+                           " suspicious=" + returnInfo.Suspicious +
+                           " evidence=" + Shorten(returnInfo.Evidence, 260));
 
-                if (prInfo.Stolen)
+                if (returnInfo.Stolen)
                 {
-                    PlayDangerAndAskBackup("danger_vehicle_stolen", "Vehicle return indicates stolen vehicle. source=" + prInfo.Source, true, returnSequence);
+                    PlayDangerAndAskBackup("danger_vehicle_stolen", "Vehicle return indicates stolen vehicle. source=" + returnInfo.Source, true, returnSequence);
                 }
-                else if (prInfo.OwnerWanted)
+                else if (returnInfo.OwnerWanted)
                 {
-                    PlayDangerAndAskBackup("danger_owner_wanted", "Vehicle return indicates registered owner wanted. source=" + prInfo.Source, true, returnSequence);
+                    PlayDangerAndAskBackup("danger_owner_wanted", "Vehicle return indicates registered owner wanted. source=" + returnInfo.Source, true, returnSequence);
                 }
-                else if (prInfo.OwnerLicenseIssue)
+                else if (returnInfo.OwnerLicenseIssue)
                 {
-                    PlayDangerAndAskBackup("danger_owner_license", "Vehicle return indicates registered owner license issue. source=" + prInfo.Source, true, returnSequence);
+                    PlayDangerAndAskBackup("danger_owner_license", "Vehicle return indicates registered owner license issue. source=" + returnInfo.Source, true, returnSequence);
                 }
-                else if (prInfo.RegistrationIssue || prInfo.InsuranceIssue)
+                else if (returnInfo.RegistrationIssue || returnInfo.InsuranceIssue)
                 {
                     // PR's normal internal-check line already says the car registration/insurance is unregistered or uninsured when the
                     // driver cannot show the documents. Play only a quiet attention line in that case.
-                    if (prInfo.RegistrationNone || prInfo.InsuranceNone)
+                    if (returnInfo.RegistrationNone || returnInfo.InsuranceNone)
                     {
                         string attentionKey;
-                        if (prInfo.RegistrationIssue && prInfo.InsuranceIssue) attentionKey = "attention_vehicle_registration_insurance";
-                        else if (prInfo.RegistrationIssue) attentionKey = "attention_vehicle_registration";
+                        if (returnInfo.RegistrationIssue && returnInfo.InsuranceIssue) attentionKey = "attention_vehicle_registration_insurance";
+                        else if (returnInfo.RegistrationIssue) attentionKey = "attention_vehicle_registration";
                         else attentionKey = "attention_vehicle_insurance";
 
                         PlayAttentionReturn(attentionKey,
-                            "Vehicle return indicates unregistered/uninsured paperwork issue. source=" + prInfo.Source,
+                            "Vehicle return indicates unregistered/uninsured paperwork issue. source=" + returnInfo.Source,
                             true,
                             returnSequence,
-                            GetVehicleAttentionDelayMs(prInfo));
+                            GetVehicleAttentionDelayMs(returnInfo));
                     }
-                    else if (prInfo.RegistrationIssue && prInfo.InsuranceIssue)
+                    else if (returnInfo.RegistrationIssue && returnInfo.InsuranceIssue)
                     {
-                        PlayDangerAndAskBackup("danger_vehicle_registration_insurance", "Vehicle return indicates registration and insurance issues. source=" + prInfo.Source, true, returnSequence);
+                        PlayDangerAndAskBackup("danger_vehicle_registration_insurance", "Vehicle return indicates registration and insurance issues. source=" + returnInfo.Source, true, returnSequence);
                     }
-                    else if (prInfo.RegistrationIssue)
+                    else if (returnInfo.RegistrationIssue)
                     {
-                        PlayDangerAndAskBackup("danger_vehicle_registration", "Vehicle return indicates registration issue. source=" + prInfo.Source, true, returnSequence);
+                        PlayDangerAndAskBackup("danger_vehicle_registration", "Vehicle return indicates registration issue. source=" + returnInfo.Source, true, returnSequence);
                     }
-                    else if (prInfo.InsuranceIssue)
+                    else if (returnInfo.InsuranceIssue)
                     {
-                        PlayDangerAndAskBackup("danger_vehicle_insurance", "Vehicle return indicates insurance issue. source=" + prInfo.Source, true, returnSequence);
+                        PlayDangerAndAskBackup("danger_vehicle_insurance", "Vehicle return indicates insurance issue. source=" + returnInfo.Source, true, returnSequence);
                     }
                 }
-                else if (prInfo.Suspicious)
+                else if (returnInfo.Suspicious)
                 {
-                    PlayDangerAndAskBackup("danger_vehicle_suspicious", "Vehicle return indicates a suspicious/danger flag. source=" + prInfo.Source, true, returnSequence);
+                    PlayDangerAndAskBackup("danger_vehicle_suspicious", "Vehicle return indicates a suspicious/danger flag. source=" + returnInfo.Source, true, returnSequence);
                 }
                 else
                 {
-                    PlayCleanReturn(PickCleanVehicleAudioKey(prInfo), "Vehicle return clean. source=" + prInfo.Source, true, returnSequence);
+                    PlayCleanReturn(PickCleanVehicleAudioKey(returnInfo), "Vehicle return clean. source=" + returnInfo.Source, true, returnSequence);
                 }
             }
             catch (Exception ex)
@@ -743,8 +743,7 @@ namespace AIDispatch
             if (m.ReturnType == typeof(void))
                 return false;
 
-            string name = m.Name;
-            string low = name.ToLowerInvariant();
+            string low = m.Name.ToLowerInvariant();
 
             // Avoid display/playback/state-changing actions. Only read-like methods are allowed.
             if (low.IndexOf("display") >= 0 || low.IndexOf("set") == 0 || low.IndexOf("start") == 0 || low.IndexOf("play") >= 0 || low.IndexOf("remove") == 0 || low.IndexOf("clear") == 0)
@@ -914,9 +913,9 @@ namespace AIDispatch
 
             // The general phrases below count only for the kind of flag the names ask about.
             string asked = string.Join(" ", names).ToLowerInvariant();
-            bool anyPaperwork = asked.IndexOf("suspicious") >= 0;
-            bool registration = anyPaperwork || asked.IndexOf("registration") >= 0;
-            bool insurance = anyPaperwork || asked.IndexOf("insurance") >= 0;
+            bool askedSuspicious = asked.IndexOf("suspicious") >= 0;
+            bool registration = askedSuspicious || asked.IndexOf("registration") >= 0;
+            bool insurance = askedSuspicious || asked.IndexOf("insurance") >= 0;
 
             if (asked.IndexOf("warrant") >= 0 && (low.IndexOf("active warrant") >= 0 || low.IndexOf("outstanding warrant") >= 0 || low.IndexOf("warrant issued") >= 0))
                 return true;
@@ -924,7 +923,7 @@ namespace AIDispatch
             if (asked.IndexOf("stolen") >= 0 && (low.IndexOf("stolen vehicle") >= 0 || low.IndexOf("vehicle is stolen") >= 0 || low.IndexOf("isstolen=true") >= 0))
                 return true;
 
-            if ((anyPaperwork && low.IndexOf("suspicious vehicle") >= 0) || (insurance && low.IndexOf("uninsured=true") >= 0) ||
+            if ((askedSuspicious && low.IndexOf("suspicious vehicle") >= 0) || (insurance && low.IndexOf("uninsured=true") >= 0) ||
                 (registration && low.IndexOf("registration=expired") >= 0) || (insurance && low.IndexOf("insurance=expired") >= 0) ||
                 (registration && (low.IndexOf("registration=none") >= 0 || low.IndexOf("regstatus=none") >= 0)) ||
                 (insurance && (low.IndexOf("insurance=none") >= 0 || low.IndexOf("insstatus=none") >= 0)) ||

@@ -1032,17 +1032,17 @@ ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommands
                 RadioWaveEditorLabel = ini.ReadString("RadioWave", "EditorLabel", RadioWaveEditorLabel);
                 // Another scratch float, shared by the label and pit text scales, the offsets and
                 // BarsScale.
-                float labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "LabelTextScale", RadioWaveLabelTextScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveLabelTextScale = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "PitTextScale", RadioWavePitTextScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWavePitTextScale = labelTextScaleRead;
+                float layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "LabelTextScale", RadioWaveLabelTextScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWaveLabelTextScale = layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "PitTextScale", RadioWavePitTextScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWavePitTextScale = layoutReadNumber;
                 RadioWaveVisibleOnlyWhileTalkKeyHeld = ini.ReadBoolean("RadioWave", "VisibleOnlyWhileTalkKeyHeld", RadioWaveVisibleOnlyWhileTalkKeyHeld);
-                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetX", RadioWaveLabelOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveLabelOffsetX = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetY", RadioWaveLabelOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveLabelOffsetY = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetX", RadioWavePitOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWavePitOffsetX = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetY", RadioWavePitOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWavePitOffsetY = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetX", RadioWaveBarsOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveBarsOffsetX = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetY", RadioWaveBarsOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveBarsOffsetY = labelTextScaleRead;
-                if (float.TryParse(ini.ReadString("RadioWave", "BarsScale", RadioWaveBarsScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out labelTextScaleRead)) RadioWaveBarsScale = labelTextScaleRead;
+                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetX", RadioWaveLabelOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWaveLabelOffsetX = layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "LabelOffsetY", RadioWaveLabelOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWaveLabelOffsetY = layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetX", RadioWavePitOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWavePitOffsetX = layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "PitOffsetY", RadioWavePitOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWavePitOffsetY = layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetX", RadioWaveBarsOffsetX.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWaveBarsOffsetX = layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "BarsOffsetY", RadioWaveBarsOffsetY.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWaveBarsOffsetY = layoutReadNumber;
+                if (float.TryParse(ini.ReadString("RadioWave", "BarsScale", RadioWaveBarsScale.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out layoutReadNumber)) RadioWaveBarsScale = layoutReadNumber;
                 PitStatusAlwaysVisibleDuringPursuit = ini.ReadBoolean("RadioWave", "PitStatusAlwaysVisibleDuringPursuit", PitStatusAlwaysVisibleDuringPursuit);
                 LockPlayerControlsInRadioWaveEditor = ini.ReadBoolean("RadioWave", "LockPlayerControlsInEditor", LockPlayerControlsInRadioWaveEditor);
 
