@@ -34,49 +34,49 @@ namespace AIDispatch
             try { Game.DisplayNotification("~b~Dispatch~s~~n~Do you want " + _pendingQuantity + " unit(s) responding ~y~Code 2~s~ or ~r~Code 3~s~?"); } catch { }
         }
 
-public static void ArmBackupResponseCodeSilently(int quantity, string reason)
-{
-    ArmBackupResponseCodeInternal(quantity, true, reason);
-    try { Game.DisplayNotification("~b~Dispatch~s~~n~Reply with ~y~Code 2~s~ or ~r~Code 3~s~ for backup."); } catch { }
-}
+        public static void ArmBackupResponseCodeSilently(int quantity, string reason)
+        {
+            ArmBackupResponseCodeInternal(quantity, true, reason);
+            try { Game.DisplayNotification("~b~Dispatch~s~~n~Reply with ~y~Code 2~s~ or ~r~Code 3~s~ for backup."); } catch { }
+        }
 
-private static void ArmBackupResponseCodeInternal(int quantity, bool promptAlreadySpoken, string reason)
-{
-    _pending = "backup_response_code";
-    _pendingUntilUtc = DateTime.UtcNow.AddSeconds(Math.Max(5, Settings.ChainPromptTimeoutSeconds));
-    _pendingQuantity = quantity;
-    NormalizePendingQuantity(1);
-    _nextPromptQuantity = 1;
-    Logger.Log("Chain prompt armed: backup_response_code quantity=" + _pendingQuantity + " promptAlreadySpoken=" + promptAlreadySpoken + " reason=" + (reason ?? ""));
-}
+        private static void ArmBackupResponseCodeInternal(int quantity, bool promptAlreadySpoken, string reason)
+        {
+            _pending = "backup_response_code";
+            _pendingUntilUtc = DateTime.UtcNow.AddSeconds(Math.Max(5, Settings.ChainPromptTimeoutSeconds));
+            _pendingQuantity = quantity;
+            NormalizePendingQuantity(1);
+            _nextPromptQuantity = 1;
+            Logger.Log("Chain prompt armed: backup_response_code quantity=" + _pendingQuantity + " promptAlreadySpoken=" + promptAlreadySpoken + " reason=" + (reason ?? ""));
+        }
 
-public static void AskDangerBackupYesNo(string dangerAudioKey, string reason)
-{
-    if (!CanUseChainAudio(dangerAudioKey))
-        return;
+        public static void AskDangerBackupYesNo(string dangerAudioKey, string reason)
+        {
+            if (!CanUseChainAudio(dangerAudioKey))
+                return;
 
-    _pending = "danger_backup_yes_no";
-    _pendingUntilUtc = DateTime.UtcNow.AddSeconds(Math.Max(5, Settings.ChainPromptTimeoutSeconds));
-    _pendingQuantity = 1;
-    _nextPromptQuantity = 1;
-    Logger.Log("Chain prompt armed: danger_backup_yes_no audioKey=" + dangerAudioKey + " reason=" + (reason ?? ""));
-    DispatchChainAudio.Play(dangerAudioKey);
-    try { Game.DisplayNotification("~b~Dispatch~s~~n~Danger return detected. Reply if you need additional units."); } catch { }
-}
+            _pending = "danger_backup_yes_no";
+            _pendingUntilUtc = DateTime.UtcNow.AddSeconds(Math.Max(5, Settings.ChainPromptTimeoutSeconds));
+            _pendingQuantity = 1;
+            _nextPromptQuantity = 1;
+            Logger.Log("Chain prompt armed: danger_backup_yes_no audioKey=" + dangerAudioKey + " reason=" + (reason ?? ""));
+            DispatchChainAudio.Play(dangerAudioKey);
+            try { Game.DisplayNotification("~b~Dispatch~s~~n~Danger return detected. Reply if you need additional units."); } catch { }
+        }
 
-private static void AskDangerBackupQuantityAndCode()
-{
-    _pending = "danger_backup_quantity_code";
-    _pendingUntilUtc = DateTime.UtcNow.AddSeconds(Math.Max(5, Settings.ChainPromptTimeoutSeconds));
-    _pendingQuantity = 1;
-    _nextPromptQuantity = 1;
-    Logger.Log("Chain prompt armed: danger_backup_quantity_code");
-    if (DispatchChainAudio.HasAudio("danger_backup_quantity_code"))
-        DispatchChainAudio.Play("danger_backup_quantity_code");
-    else if (DispatchChainAudio.HasAudio("prompt_backup_code"))
-        DispatchChainAudio.Play("prompt_backup_code");
-    try { Game.DisplayNotification("~b~Dispatch~s~~n~How many units, and should they respond ~y~Code 2~s~ or ~r~Code 3~s~?"); } catch { }
-}
+        private static void AskDangerBackupQuantityAndCode()
+        {
+            _pending = "danger_backup_quantity_code";
+            _pendingUntilUtc = DateTime.UtcNow.AddSeconds(Math.Max(5, Settings.ChainPromptTimeoutSeconds));
+            _pendingQuantity = 1;
+            _nextPromptQuantity = 1;
+            Logger.Log("Chain prompt armed: danger_backup_quantity_code");
+            if (DispatchChainAudio.HasAudio("danger_backup_quantity_code"))
+                DispatchChainAudio.Play("danger_backup_quantity_code");
+            else if (DispatchChainAudio.HasAudio("prompt_backup_code"))
+                DispatchChainAudio.Play("prompt_backup_code");
+            try { Game.DisplayNotification("~b~Dispatch~s~~n~How many units, and should they respond ~y~Code 2~s~ or ~r~Code 3~s~?"); } catch { }
+        }
 
         public static void AskMultipleEms()
         {

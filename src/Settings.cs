@@ -253,7 +253,7 @@ namespace AIDispatch
         public static int ContextMemorySeconds = 240;
         public static bool ContextAffectsVagueBackup = true;
 
-                // v0.89.14: controlled multi-unit follow-ups. If the model explicitly returns unit_count/unit_quantity=2 or 3, AIDispatch issues the same backup action a small number of times while keeping backup_type unique and non-conflicting.
+        // v0.89.14: controlled multi-unit follow-ups. If the model explicitly returns unit_count/unit_quantity=2 or 3, AIDispatch issues the same backup action a small number of times while keeping backup_type unique and non-conflicting.
         public static bool MultiUnitRequestsEnabled = true;
         /// <summary>
         /// Load clamps this to the range 1 to 3 after reading [MultiUnitRequests] MaxPerRequest: a
@@ -276,7 +276,7 @@ namespace AIDispatch
         /// </summary>
         public static bool MultiUnitUsePrDirectApiWithoutDispatchAudio = true;
         public static bool MultiUnitPlaySingleCustomAck = true;
-// v0.89.18.25: stable multi-step scanner chains. This layer tracks last known traffic-stop/PIT/scene context and drives cautious follow-up prompts, including multiple injured and fire escalation.
+        // v0.89.18.25: stable multi-step scanner chains. This layer tracks last known traffic-stop/PIT/scene context and drives cautious follow-up prompts, including multiple injured and fire escalation.
         public static bool ChainCommandsEnabled = true;
         /// <summary>
         /// The [ChainCommands] keys drop the Chain prefix, so ChainRequireAudio is read from
@@ -920,8 +920,8 @@ namespace AIDispatch
                 // multi-unit value is bounded.
                 if (MultiUnitMaximumPerRequest < 1) MultiUnitMaximumPerRequest = 1;
                 if (MultiUnitMaximumPerRequest > 3) MultiUnitMaximumPerRequest = 3;
-// The [ChainCommands] section starts here, and its keys drop the Chain prefix.
-ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommandsEnabled);
+                // The [ChainCommands] section starts here, and its keys drop the Chain prefix.
+                ChainCommandsEnabled = ini.ReadBoolean("ChainCommands", "Enabled", ChainCommandsEnabled);
                 ChainRequireAudio = ini.ReadBoolean("ChainCommands", "RequireAudio", ChainRequireAudio);
                 ChainPromptTimeoutSeconds = ini.ReadInt32("ChainCommands", "PromptTimeoutSeconds", ChainPromptTimeoutSeconds);
                 ChainMultipleInjuredEnabled = ini.ReadBoolean("ChainCommands", "MultipleInjuredEnabled", ChainMultipleInjuredEnabled);

@@ -345,7 +345,7 @@ namespace AIDispatch
 
                 VehicleDescription desc = ExtractVehicleDescription(combined);
 
-string audio = "file:AIDispatch/TrafficStop/copy_showing_traffic_stop.wav";
+                string audio = "file:AIDispatch/TrafficStop/copy_showing_traffic_stop.wav";
 
                 if (!string.IsNullOrWhiteSpace(dir))
                 {
