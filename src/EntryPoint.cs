@@ -37,10 +37,10 @@ namespace AIDispatch
                 _running = true;
                 GameFiber.StartNew(delegate { MainLoop(); }, "AIDispatch.MainLoop");
                 DispatchActions.DumpPublicApiMethodsIfEnabled();
-                Logger.Log("AI Dispatch v0.90.0-alpha-g25-public-calloutendfix-pr-v1.0.0.5 initialized as an LSPDFR plugin.");
+                Logger.Log("AI Dispatch v" + Settings.Version + " initialized as an LSPDFR plugin.");
                 if (Settings.ShowStartupNotification)
                 {
-                    Game.DisplayNotification("~b~AI Dispatch v0.90.0-alpha-g25-public-calloutendfix-pr-v1.0.0.5~s~ loaded. Hold ~y~" + Settings.DispatchTalkKey + "~s~ to talk to dispatch.");
+                    Game.DisplayNotification("~b~AI Dispatch v" + Settings.Version + "~s~ loaded. Hold ~y~" + Settings.DispatchTalkKey + "~s~ to talk to dispatch.");
                 }
             }
             catch (Exception ex)
